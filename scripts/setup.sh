@@ -21,5 +21,7 @@ fi
 DB=${1:-/var/lib/firebird/3.0/data/pelralin.fdb}
 if [ ! -f "$DB" ]; then
     echo "create database 'localhost:$DB' user 'SYSDBA' password '$PASSWORD';" | isql-fb -q
-    isql-fb -q -bail -user SYSDBA -password "$PASSWORD" "localhost:$DB" -i db/schema.sql
+    # The sample HI settings name the HI stand-in's directory file inside this checkout.
+    sed "s|@REPO@|$PWD|g" db/schema.sql > /tmp/pelralin-schema.sql
+    isql-fb -q -bail -user SYSDBA -password "$PASSWORD" "localhost:$DB" -i /tmp/pelralin-schema.sql
 fi

@@ -4,7 +4,6 @@
 set -e
 cd "$(dirname "$0")/.."
 DB=/var/lib/firebird/3.0/data/pelralin_test.fdb
-bash scripts/setup.sh /dev/null
 rm -f "$DB"
 bash scripts/setup.sh "$DB"
 dotnet build tests/Tests.csproj -c Release -nologo -v q

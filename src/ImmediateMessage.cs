@@ -60,8 +60,8 @@ namespace PelraLin
                             websms.Send(
                                 recipient,
                                 message,
-                                sms_config_detail.SMS_ReplyType,
                                 sms_config_detail.SMS_ReplyPath,
+                                sms_config_detail.SMS_ReplyType,
                                 (string errorCode, string response) =>
                                 {
                                     // True marks this as the final attempt, since immediate sends

@@ -12,6 +12,7 @@ using System.ServiceProcess;
 using System.Threading;
 using Renmera.Common;
 using Renmera.Exceptions;
+using Renmera.Office.Data;
 using Renmera.Office.DataTransferObjects;
 
 namespace PelraLin
@@ -32,6 +33,9 @@ namespace PelraLin
         // Thread for the session cleaner process
         private Thread _sessCleanerThread;
         private readonly WSSessionCleaner _sessCleaner = new WSSessionCleaner();
+
+        // Walks the office client locations every minute
+        private readonly JobThread _jobThread = new JobThread();
 
         // Process outgoing messages and automatic appointment reminders
         private ProcessMessages messagesSender = new ProcessMessages(new Sender());
@@ -75,6 +79,35 @@ namespace PelraLin
         #endregion
 
         #region Initialises the Renmera Office Soap Web Service
+
+        /// <summary>
+        /// The SOAP endpoint lives under the /OfficeHIWS path on this host name, with its WSDL
+        /// published at ?wsdl.
+        /// </summary>
+        private void initSoapServiceHost(string port)
+        {
+            var baseAddress = new Uri("http://" + Dns.GetHostName().ToString() + ":" + port + "/OfficeHIWS");
+
+            _soapServiceHost = new ServiceHost(typeof(OfficeHIWS), baseAddress);
+
+            _soapServiceHost.AddServiceEndpoint(typeof(IOfficeHIWS), new BasicHttpBinding(), "");
+
+            _soapServiceHost.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true });
+        }
+
+        /// <summary>
+        /// The multi-use SOAP endpoint shares the port under the /MultiUseWS path.
+        /// </summary>
+        private void initMultiUseSoapService(string port)
+        {
+            var baseAddress = new Uri("http://" + Dns.GetHostName().ToString() + ":" + port + "/MultiUseWS");
+
+            _multiUseSoapServiceHost = new ServiceHost(typeof(MultiUseWS), baseAddress);
+
+            _multiUseSoapServiceHost.AddServiceEndpoint(typeof(IMultiUseWS), new BasicHttpBinding(), "");
+
+            _multiUseSoapServiceHost.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true });
+        }
 
         /// <summary>
         /// The REST endpoint shares the SOAP port number but lives under the /api/ path on this
@@ -167,6 +200,8 @@ namespace PelraLin
                 _sessCleanerThread = new Thread(_sessCleaner.Start);
                 _sessCleanerThread.Start();
 
+                _jobThread.Start();
+
                 // Start the threads for processing SMS messages
                 {
                     //Sender
@@ -209,6 +244,8 @@ namespace PelraLin
             
             // Stop the session cleaner thread
             _sessCleaner.Stop();
+
+            _jobThread.Stop();
 
             _soapServiceHost.Close();
 

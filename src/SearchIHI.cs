@@ -410,7 +410,7 @@ namespace PelraLin
                         if ((searchIHIResponseDetail.SearchIHIResponse != null) && (searchIHIResponseDetail.SearchIHIResponse.searchIHIResult != null))
                         {
                             //Check that our response is valid.
-                            if ((!String.IsNullOrEmpty(searchIHIResponseDetail.SearchIHIResponse.searchIHIResult.ihiNumber)) && (DataHelper.ValidIHI(searchIHIResponseDetail.SearchIHIResponse.searchIHIResult.ihiNumber)))
+                            if ((!String.IsNullOrEmpty(searchIHIResponseDetail.SearchIHIResponse.searchIHIResult.ihiNumber)) && (!DataHelper.ValidIHI(DataHelper.GetIHINumber(searchIHIResponseDetail.SearchIHIResponse.searchIHIResult.ihiNumber))))
                                 throw new OfficeHIException("IHI0025", "Error: The IHI Number returned from the HI Service is invalid");
 
                             if ((searchIHIResponseDetail.SearchIHIResponse.searchIHIResult.serviceMessages != null) &&

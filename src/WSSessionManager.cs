@@ -77,10 +77,12 @@ namespace PelraLin
                 // query below reads that port's database.
                 if ((!initiatedPorts.Contains(port)) && OfficeDBConnection.setConnectionString(port))
                 {
-                    addSessions(WSSessionRepository.getSessions(System.DateTime.Now.AddMinutes(-1 * sessionExpireMins)));
+                    var sessions = WSSessionRepository.getSessions(System.DateTime.Now.AddMinutes(-1 * sessionExpireMins));
                     // Added after the load so an exception leaves the port unmarked and loading is
-                    // retried later.
+                    // retried later; before addSessions, whose port check would otherwise reload
+                    // the port without end.
                     initiatedPorts.Add(port);
+                    addSessions(sessions);
                 }
             }
             catch (System.Exception ex)

@@ -38,7 +38,7 @@ namespace PelraLin.Tests
                     "[Configuration]\nOfficeHIServicePort=" + ServicePort + "\nSMSRetryIntervalMinutes=0\nSMSAttemptLimit=3\nSMSReceiveIntervalMinutes=1\n" +
                     "[OfficeHIService]\nRunRestService=Yes\n" +
                     "[Session1]\nPatientsDatabasePath=" + Database + "\nServerPort=" + ServerPort + "\n" +
-                    "[RenmeraClinicalService]\nPort=9802\n");
+                    "[RenmeraClinicalService]\nPort=9812\n");
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Renmera Office Instances", "OfficeServerLocation", dir);
                 OfficeDBConnection.OfficeDBConnectionString = Database;
                 OfficeDir = dir;
