@@ -68,6 +68,7 @@ namespace PelraLin
                                 HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()), responseDetail.RequestDate, responseDetail.HICode, responseDetail.HIReason, DataHelper.GetIHINumber(request.ihiNumber ?? ""), patientID, request.familyName, request.givenName, request.dateOfBirth);
 
                                 request.medicareIRN = null;
+                                responseDetail = new SearchIHIResponseDetail();
                                 SearchIHIRequest(userId, request, ref responseDetail);    
                             }
                         }

@@ -51,6 +51,8 @@ namespace PelraLin.Tests
         public void PopulateWritesTheVerifiedIhiAndReportsIt()
         {
             Prepare(1);
+            // Verify off: it would search the freshly populated IHI again in the same pass.
+            HI.Execute("update HI_Batch_Settings set Enabled = 'N' where Batch_Type = 2");
             int patientId = AddPatient("John", "Citizen", "M", "1970-01-01", JohnMedicare, "1");
             int mails = Count("select count(*) from IntraMail where To_User = 'admin' and From_User = 'ZEDSUP'");
 
@@ -64,7 +66,7 @@ namespace PelraLin.Tests
                 "and HI_Service_Operation = 'ConsumerSearchIHIBatchSync'", "P", patientId, "IHI", JohnIhi));
             Assert.Equal(DateTime.Today, Convert.ToDateTime(HI.Scalar("select Last_Run_Date from HI_Batch_Settings where Batch_Type = 1")).Date);
             int mailsAfter = Count("select count(*) from IntraMail where To_User = 'admin' and From_User = 'ZEDSUP'");
-            Assert.True(mailsAfter > mails);
+            Assert.Equal(mails + 1, mailsAfter);
 
             // A second pass the same day does nothing.
             int other = AddPatient("John", "Citizen", "M", "1970-01-01", JohnMedicare, "1");

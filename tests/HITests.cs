@@ -85,7 +85,7 @@ namespace PelraLin.Tests
         [Theory]
         [InlineData("<MEDICARE_NO>51234560013</MEDICARE_NO>", "Brown", "Lucy", "F", "20200701", "IHI0023")]
         [InlineData("<MEDICARE_NO>61234561011</MEDICARE_NO>", "Doe", "Sam", "M", "19900909", "IHI0022")]
-        [InlineData("<MEDICARE_NO>29509742021</MEDICARE_NO>", "Nobody", "John", "M", "19700101", "01439")]
+        [InlineData("<IHI_NUMBER>8003608166690503</IHI_NUMBER>", "Nobody", "John", "M", "19700101", "01439")]
         public void UnverifiedProvisionalAndUnknownConsumersAreRefused(string keys, string family, string given, string sex, string dob, string code)
         {
             int patientId = new Random().Next(100000, 900000);
@@ -102,9 +102,9 @@ namespace PelraLin.Tests
         [InlineData("PATIENT_ID", "<IHI_NUMBER>8003608166690503</IHI_NUMBER>", "IHI0014")]
         [InlineData("FAMILY_NAME", "<IHI_NUMBER>8003608166690503</IHI_NUMBER>", "IHI0003")]
         [InlineData("DATE_OF_BIRTH", "<IHI_NUMBER>8003608166690503</IHI_NUMBER>", "IHI0006")]
-        [InlineData("", "<IHI_NUMBER>8003608166690504</IHI_NUMBER>", "IHI0024")]
-        [InlineData("", "<MEDICARE_NO>29509742031</MEDICARE_NO>", "IHI0016")]
-        [InlineData("", "", "IHI0007")]
+        [InlineData("NONE", "<IHI_NUMBER>8003608166690504</IHI_NUMBER>", "IHI0024")]
+        [InlineData("NONE", "<MEDICARE_NO>29509742121</MEDICARE_NO>", "IHI0016")]
+        [InlineData("NONE", "", "IHI0007")]
         public void MissingOrInvalidFieldsAnswerTheirCodes(string missing, string keys, string code)
         {
             XElement request = XElement.Parse(IhiRequest(keys));
@@ -159,9 +159,13 @@ namespace PelraLin.Tests
             string response = ws.SearchHPIO(Request("<SEARCHTYPE>0</SEARCHTYPE><HPIO>8003620000010103</HPIO><HPIO_LINK_SEARCH_TYPE>Children</HPIO_LINK_SEARCH_TYPE>"));
 
             Assert.Equal("", Value(response, "ERROR_CODE"));
-            var hpios = XElement.Parse(response).Element("ORGANISATION_LIST").Elements("ORGANISATION").Select(o => o.Element("HPIO").Value).ToList();
-            Assert.Contains("8003620000010103", hpios);
-            Assert.Contains("8003620000030309", hpios);
+            XElement organisation = XElement.Parse(response).Element("ORGANISATION_LIST").Elements("ORGANISATION").Single();
+            Assert.Equal("8003620000010103", organisation.Element("HPIO").Value);
+            Assert.Equal("8003620000030309", organisation.Element("LINKED_ORGANISATION_LIST").Element("ORGANISATION").Element("HPIO").Value);
+            Assert.Equal(2, organisation.Element("LINKED_PROVIDER_LIST").Elements("PROVIDER").Count());
+            // The audit keeps the organisation, its linked organisation and providers as response identifiers.
+            Assert.Equal(4, Count("select count(*) from HI_Audit_Trail_Response r join HI_Audit_Trail t on t.Audit_Trail_ID = r.Audit_Trail_ID " +
+                "where t.Transaction_ID = @T", "T", Value(response, "HI_TRANSACTION_ID")));
 
             string byName = ws.SearchHPIO(Request("<SEARCHTYPE>1</SEARCHTYPE><ORGANISATION>Riverside</ORGANISATION><STATE>VIC</STATE>"));
             Assert.Equal("8003620000020201", XElement.Parse(byName).Element("ORGANISATION_LIST").Elements("ORGANISATION").Single().Element("HPIO").Value);

@@ -57,7 +57,7 @@ namespace PelraLin.Tests
         public void CertificateIsAddedToTheNamedStoreAndFoundBySerialNumber()
         {
             TestEnv.Init();
-            string pfx = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(HostingTests).Assembly.Location), "data", "client.pfx")));
+            string pfx = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(TestEnv.RepoDir, "tests", "data", "client.pfx")));
             var ws = new OfficeHIWS();
 
             AddX509CertificateResponse added = ws.AddX509Certificate(pfx, "test", "TrustedPeople", true);
@@ -81,7 +81,7 @@ namespace PelraLin.Tests
 
             Assert.Equal("Trusted certificate(s) not found.", ws.LoadTrustedCertificates());
 
-            string sample = Path.GetFullPath(Path.Combine("office", "trustedca", "SampleRootCA.cer"));
+            string sample = Path.Combine(TestEnv.RepoDir, "office", "trustedca", "SampleRootCA.cer");
             File.Copy(sample, Path.Combine(folder, "SampleRootCA.cer"));
             Assert.Equal("", ws.LoadTrustedCertificates());
             var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);

@@ -20,6 +20,8 @@ namespace PelraLin.Tests
         public static readonly string Database = Environment.GetEnvironmentVariable("PELRALIN_TEST_DB") ?? "localhost:/var/lib/firebird/3.0/data/pelralin_test.fdb";
         public const string ServerPort = "3050";
         public static string OfficeDir { get; private set; }
+        /// <summary>The checkout: tests run from tests/bin/Release.</summary>
+        public static readonly string RepoDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TestEnv).Assembly.Location), "..", "..", ".."));
         public static int ServicePort { get; private set; }
         private static readonly object sync = new object();
 

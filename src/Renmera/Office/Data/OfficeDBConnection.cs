@@ -26,6 +26,17 @@ namespace Renmera.Office.Data
         /// </summary>
         public static string OfficeDBConnectionString { get; set; }
 
+        // Read once, when the class is first used: under Mono the first use of System.Web in a
+        // second AppDomain (a test runner's) empties AppSettings.
+        private static readonly string databaseUser;
+        private static readonly string databasePassword;
+
+        static OfficeDBConnection()
+        {
+            databaseUser = ConfigurationManager.AppSettings["DatabaseUser"];
+            databasePassword = ConfigurationManager.AppSettings["DatabasePassword"];
+        }
+
         /// <summary>
         /// A new, unopened connection to OfficeDBConnectionString with the user and password of
         /// App.config (DatabaseUser, DatabasePassword). A host may carry a port ("host/3051").
@@ -50,10 +61,12 @@ namespace Renmera.Office.Data
                 }
                 builder.DataSource = host;
             }
-            builder.UserID = ConfigurationManager.AppSettings["DatabaseUser"];
-            builder.Password = ConfigurationManager.AppSettings["DatabasePassword"];
+            builder.UserID = databaseUser;
+            builder.Password = databasePassword;
             builder.Charset = "UTF8";
             builder.Dialect = 3;
+            // No enlisting: Mono's WCF can leave a completed ambient transaction on its threads.
+            builder.Enlist = false;
             return new FbConnection(builder.ConnectionString);
         }
 
