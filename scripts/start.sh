@@ -6,5 +6,5 @@ set -e
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh
 dotnet build src/PelraLin.csproj -c Release -nologo -v q
-csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Renmera Office Instances\", \"OfficeServerLocation\", \"$PWD/office\");"
+csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Renmera Office Instances\", \"OfficeServerLocation\", \"$PWD/office\"); Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Renmera Office Instances\", \"OfficeClientLocation\", \"$PWD/office\");"
 MONO_IOMAP=all exec mono src/bin/Release/PelraLin.exe --console

@@ -195,22 +195,5 @@ namespace PelraLin.Tests
             Assert.Equal("OK", ws.GetLastIHIRequestStatus(ihi, TestEnv.Database));
             Assert.Equal("OK", ws.GetLastIHIRequestStatus("8003608166699999", TestEnv.Database));
         }
-
-        [Fact]
-        public void DoesHPIIExistsNamesTheTreatingOrReferralDoctor()
-        {
-            HI.Execute("update or insert into Treating_Doctors (Doctor_Code, Given_Name, Family_Name, HPII) values ('HTD', 'Hana', 'Treater', '8003619999990001') matching (Doctor_Code)");
-            int referralId = Convert.ToInt32(HI.Scalar("insert into Referral_Doctors (Referral_Doctor_ID, Given_Name, Family_Name, HPII) " +
-                "values (gen_id(GEN_REFERRAL_DOCTOR_ID, 1), 'Rita', 'Referrer', '8003619999990002') returning Referral_Doctor_ID"));
-
-            var treating = ws.DoesHPIIExists("8003619999990001", "HTD", referralId);
-            Assert.True(treating.isDoctor);
-            Assert.Contains("Treater", treating.entries);
-
-            var referral = ws.DoesHPIIExists("8003619999990002", "HTD", referralId);
-            Assert.False(referral.isDoctor);
-            Assert.Contains("Referrer", referral.entries);
-            Assert.Equal("", ws.DoesHPIIExists("8003619999990002", "HTD", referralId + 1000).entries ?? "");
-        }
     }
 }

@@ -100,9 +100,19 @@ namespace PelraLin.Tests
         public void JobThreadLogsItsWalkOfTheOfficeClientLocations()
         {
             TestEnv.Init();
-            // JobThread's first pass comes a minute after Start, so its work is run directly here.
-            var job = new JobThread();
-            typeof(JobThread).GetMethod("EventWork", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, null);
+            string log = Path.Combine(TestEnv.OfficeDir, "log", "job.log");
+            Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Renmera Office Instances", "OfficeClientLocation", TestEnv.OfficeDir + ";" + TestEnv.RepoDir);
+            Renmera.Common.ZedLog.StartLogging(log, "2", false);
+            try
+            {
+                // JobThread's first pass comes a minute after Start, so its work is run directly here.
+                typeof(JobThread).GetMethod("EventWork", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new JobThread(), null);
+            }
+            finally
+            {
+                Renmera.Common.ZedLog.StopLogging();
+            }
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(log), "Kill the process").Count);
         }
     }
 }
