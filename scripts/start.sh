@@ -1,6 +1,7 @@
 #!/bin/bash
 # Starts PelraLin in console mode on this machine: installs what is missing, starts Firebird,
-# makes the sample database, points the registry at the sample Office server folder (office/),
+# makes the sample database, points the registry at the sample Office server folder (office/,
+# also the office client location that the job thread walks),
 # builds and runs the service until ENTER: bash scripts/start.sh
 set -e
 cd "$(dirname "$0")/.."
