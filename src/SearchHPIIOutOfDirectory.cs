@@ -163,7 +163,7 @@ namespace PelraLin
 							// caller still sees an error.
 							if ( responseDetail.ErrorMessage.Length == 0 ) responseDetail.ErrorMessage = messageFault.Reason.ToString();
 							if ( ( responseDetail.ErrorCode.Length == 0 ) && ( responseDetail.ErrorMessage.Length != 0 ) ) 	responseDetail.ErrorCode = responseDetail.ErrorMessage.ToString();
-							Renmera.Office.Data.HI.AddAuditError(responseDetail.TransactionId == null ? "" : DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIOutOfDirectoryRequest.hpiiNumber), null, requestDetail.searchHPIIRequest.familyName, requestDetail.searchHPIIRequest.givenName, null);
+							Renmera.Office.Data.HI.AddAuditError(responseDetail.TransactionId == null ? "" : DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIOutOfDirectoryRequest.hpiiNumber), null, requestDetail.searchHPIIOutOfDirectoryRequest.familyName, requestDetail.searchHPIIOutOfDirectoryRequest.givenName == null ? null : requestDetail.searchHPIIOutOfDirectoryRequest.givenName[0], null);
 
 							throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
 						}
@@ -232,7 +232,7 @@ namespace PelraLin
 						responseDetail.ErrorCode = responseDetail.HICode;
 						responseDetail.ErrorMessage = responseDetail.HIReason;
 
-						Renmera.Office.Data.HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIRequest.hpiiNumber), null, requestDetail.searchHPIIRequest.familyName, requestDetail.searchHPIIRequest.givenName, null);
+						Renmera.Office.Data.HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIOutOfDirectoryRequest.hpiiNumber), null, requestDetail.searchHPIIOutOfDirectoryRequest.familyName, requestDetail.searchHPIIOutOfDirectoryRequest.givenName == null ? null : requestDetail.searchHPIIOutOfDirectoryRequest.givenName[0], null);
 
 						throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
 					}
@@ -241,7 +241,7 @@ namespace PelraLin
 				// thrown, except for WSE0134.
 				if (responseDetail.HICode != string.Empty)
 				{
-					Renmera.Office.Data.HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIRequest.hpiiNumber), null, requestDetail.searchHPIIRequest.familyName, requestDetail.searchHPIIRequest.givenName, null);
+					Renmera.Office.Data.HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIOutOfDirectoryRequest.hpiiNumber), null, requestDetail.searchHPIIOutOfDirectoryRequest.familyName, requestDetail.searchHPIIOutOfDirectoryRequest.givenName == null ? null : requestDetail.searchHPIIOutOfDirectoryRequest.givenName[0], null);
 
 					/* Code for HPIO has changed */
 					if (!responseDetail.HICode.Equals("WSE0134"))

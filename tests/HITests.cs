@@ -151,6 +151,12 @@ namespace PelraLin.Tests
             Assert.Equal("A", Value(response, "HISTATUS"));
             Assert.Equal(1, Count("select count(*) from HI_Audit_Trail where Transaction_ID = @T and Identifier = '8003610000010104' " +
                 "and HI_Service_Operation = 'ProviderSearchForProviderIndividual'", "T", Value(response, "HI_TRANSACTION_ID")));
+
+            // A no-match answer audits the error under the out-of-directory request's HPII and names.
+            string noMatch = ws.SearchHpiiOutOfDirectory(Request("<SEARCHTYPE>0</SEARCHTYPE><HPII>8003610000010104</HPII><FAMILY_NAME>Nguyen</FAMILY_NAME><GIVEN_NAME>David</GIVEN_NAME>"));
+            Assert.Equal("01439", Value(noMatch, "ERROR_CODE"));
+            Assert.Equal(1, Count("select count(*) from HI_Audit_Error where Transaction_ID = @T and Identifier = '8003610000010104' " +
+                "and Family_Name = 'Nguyen' and Given_Name = 'David'", "T", Value(noMatch, "HI_TRANSACTION_ID")));
         }
 
         [Fact]
