@@ -235,7 +235,8 @@ create table HI_Audit_Error (
 create index IX_HI_Audit_Error_Identifier on HI_Audit_Error (Identifier);
 
 /* List_Type: ReferenceDataListType (0 provider type, 1 specialty, 2 specialisation,
-   3 organisation type, 4 organisation service, 5 organisation service unit) */
+   3 organisation type, 4 organisation service, 5 organisation service unit, 6 token,
+   7 operating system) */
 create table HI_Reference_Data (
     List_Type integer not null,
     Code varchar(60) not null,

@@ -36,11 +36,11 @@ namespace PelraLin
         @" and category_value_id = 4 /*Cancelled by SMS*/ ) ";
 
         /// <summary>
-        /// Returns -1 when linked_to is null, which Cancel reads as having no linked slot.
+        /// The appointments linked to this one, which the cancel update cancels with it.
         /// </summary>
         static string linkedAppointmentIdSql =
-        @" select COALESCE(linked_to,-1) linked_to " +
-        @" from unified_appointments where appointment_id = @appointment_id ";
+        @" select appointment_id " +
+        @" from unified_appointments where linked_to = @appointment_id ";
 
         /// <summary>
         /// Cancels the appointment and any appointment linked to it. Rows already at CA are
@@ -137,11 +137,13 @@ namespace PelraLin
             appointmentActionLogQuery.Parameters["appointment_id"].Value = appointmentId;
             appointmentActionLogQuery.ExecuteNonQuery();
 
-            // Log for slot originaly create
+            // Log for the slots linked to it, cancelled with it
             linkedAppointmentIdQuery.Parameters["appointment_id"].Value = appointmentId;
-            // Runs after the update, but it reads linked_to, which the update leaves as it was.
-            int linkedAppointmentId = (int)linkedAppointmentIdQuery.ExecuteScalar();
-            if (linkedAppointmentId != -1)
+            List<int> linkedAppointmentIds = new List<int>();
+            using (DbDataReader dr = linkedAppointmentIdQuery.ExecuteReader())
+                while (dr.Read())
+                    linkedAppointmentIds.Add(dr.GetInt32(0));
+            foreach (int linkedAppointmentId in linkedAppointmentIds)
             {
                 appointmentActionLogQuery.Parameters["appointment_id"].Value = linkedAppointmentId;
                 appointmentActionLogQuery.ExecuteNonQuery();

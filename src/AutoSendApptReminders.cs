@@ -86,7 +86,7 @@ namespace PelraLin
                                              "        else '' " +
                                              "    end as Mobile_Phone, " +
                                              "    Appt.Start_Point, Appt.End_Point, " +
-                                             "   trim(trim(Doc.Title) || ' ' || coalesce(Doc.Given_Name, '') || ' ' || coalesce(Doc.Family_Name, '')) as Doc_Full_Name, " +
+                                             "   trim(trim(coalesce(Doc.Title, '')) || ' ' || coalesce(Doc.Given_Name, '') || ' ' || coalesce(Doc.Family_Name, '')) as Doc_Full_Name, " +
                                              "    C.Clinic_Name, coalesce(C.Phone_Number_1, C.Phone_Number_2, C.Phone_Number_3, '') as Clinic_Phone " +
                                              "from Reminder_Schedule S " +
                                              "inner join Lookup_Values Reminder_Type on Reminder_Type.Category_ID = 15  " +
@@ -128,8 +128,10 @@ namespace PelraLin
                         int PatientID = readerScheduledAppts.GetInt32(readerScheduledAppts.GetOrdinal("patient_id"));
                         string clinicCode = readerScheduledAppts.GetString(readerScheduledAppts.GetOrdinal("clinic_code"));
                         string staffID = readerScheduledAppts.GetString(readerScheduledAppts.GetOrdinal("staff_id"));
-                        // If no template row exists, SMS_Message is null and GetString throws,
-                        // which rolls back the whole database's batch.
+                        // An appointment whose clinic has no template for its type and no default
+                        // one gets no reminder; the other appointments still do.
+                        if (readerScheduledAppts.IsDBNull(readerScheduledAppts.GetOrdinal("SMS_Message")))
+                            continue;
                         string smsMessage = readerScheduledAppts.GetString(readerScheduledAppts.GetOrdinal("SMS_Message"));
                         string MobilePhone = readerScheduledAppts.GetString(readerScheduledAppts.GetOrdinal("Mobile_Phone"));
                         int messageID = 0;

@@ -400,7 +400,8 @@ namespace PelraLin
                 }
             }
 
-            // The response message ID is read before the call is made.
+            // Until a call is made the transaction ID is a new one; the call's response message ID
+            // replaces it.
             ConsumerSearchIHIBatchSyncClient search = new ConsumerSearchIHIBatchSyncClient(new Uri(url), msgProductType, msgProductUserInfo, null, cert, issuerCert);
 
             ret.HIServiceOperation = "ConsumerSearchIHIBatchSync";
@@ -416,6 +417,7 @@ namespace PelraLin
                 if (request.Count > 0)
                 {
                     searchIHIBatchResponse response = search.SearchIHIBatchSync(request);
+                    ret.TransactionID = DataHelper.GetHITransactionID(search.SoapMessages.SoapResponseMessageId);
 
                     ZedLog.Log(LogCategory.Trace, "LastSoapRequest: " + search.SoapMessages.SoapRequest);
                     ZedLog.Log(LogCategory.Trace, "LastSoapResponse: " + search.SoapMessages.SoapResponse);
@@ -475,6 +477,12 @@ namespace PelraLin
             {
                ZedLog.Log(LogCategory.Error, "FaultException response in BatchSearchIHI " + ex.Message);
 
+                ret.TransactionID = DataHelper.GetHITransactionID(search.SoapMessages.SoapResponseMessageId);
+                // Every patient sent gets the fault as its error: the service message when the
+                // fault has one, else the fault's reason.
+                ret.ErrorCode = "IHI0001";
+                ret.ErrorMessage = ex.Message;
+
                 MessageFault fault = ex.CreateMessageFault();
 
                 if (fault.HasDetail)
@@ -486,6 +494,8 @@ namespace PelraLin
                     if (details.serviceMessage.Length > 0)
                     {
                         ZedLog.Log(LogCategory.Trace, "Error: Code " + details.serviceMessage[0].code + " Message " + details.serviceMessage[0].reason + " performing BatchSearchIHI");
+                        ret.ErrorCode = details.serviceMessage[0].code;
+                        ret.ErrorMessage = details.serviceMessage[0].reason;
                     }
                 }
             }
@@ -513,13 +523,7 @@ namespace PelraLin
         /// </summary>
         private ServiceMessagesType DeserializeServiceMessageType(XmlElement element)
         {
-            XmlReader reader = element.CreateNavigator().ReadSubtree();
-            XmlRootAttribute root = new XmlRootAttribute(element.LocalName);
-            root.Namespace = element.NamespaceURI;
-            XmlSerializer serializer = new XmlSerializer(typeof(ServiceMessagesType), root);
-
-            object serviceMessage = serializer.Deserialize(reader);
-            return (ServiceMessagesType)serviceMessage;
+            return HIUtils.Deserialize<ServiceMessagesType>(element);
         }
 
         #endregion

@@ -59,9 +59,12 @@ namespace PelraLin
             }
 
             // Takes the first GUID-shaped run anywhere in the text, so surrounding text such as a
-            // "urn:uuid:" prefix is dropped. With no match, m[0] throws, because the region has no
-            // guard.
+            // "urn:uuid:" prefix is dropped. Text with no such run gets a new Guid as well.
             MatchCollection m = Regex.Matches(transactionId, @"[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{12}");
+            if (m.Count == 0)
+            {
+                return Guid.NewGuid().ToString().ToUpper();
+            }
             string id = m[0].Groups[0].Value;
             // Parsing and re-formatting puts the id in the "D" form, upper case, so for example
             // "abcdef01-..." comes out as "ABCDEF01-...".

@@ -118,6 +118,7 @@ namespace PelraLin
                 Msg = ex.Message;
             }
             msg.Dispose();
+            smtpC.Dispose();
         }
 
         public static bool ValidateServerCertificate(

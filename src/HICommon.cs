@@ -191,11 +191,10 @@ namespace PelraLin
         /// </summary>
         public static void CreateAuditForOutOfDirectoryResponse(int auditId, nehta.mcaR50.ProviderSearchForProviderIndividual.searchForProviderIndividualResponse searchHPIIResponse)
         {
-            // A null hpiiNumber throws here because only status is null-checked.
             if ((searchHPIIResponse == null)
             || (searchHPIIResponse.searchForProviderIndividualResult == null)
             || (searchHPIIResponse.searchForProviderIndividualResult.status == null)
-            || (searchHPIIResponse.searchForProviderIndividualResult.hpiiNumber.Length == 0))
+            || string.IsNullOrEmpty(searchHPIIResponse.searchForProviderIndividualResult.hpiiNumber))
             {
                 return;
             }

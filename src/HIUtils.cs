@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using Renmera.Common;
 using System.Xml;
 using System.Xml.Serialization;
@@ -31,23 +32,27 @@ namespace PelraLin
                     // none are left nothing is sent.
                     string[] addresses = toAddress.Split(';');
 
-                    MailMessage message = new MailMessage();
-                    message.From = new MailAddress(fromAddress);
-                    message.Subject = subject;
-                    message.Body = body;
-                    foreach (string address in addresses)
+                    using (MailMessage message = new MailMessage())
                     {
-                        if (address.Trim().Length > 0)
+                        message.From = new MailAddress(fromAddress);
+                        message.Subject = subject;
+                        message.Body = body;
+                        foreach (string address in addresses)
                         {
-                            message.To.Add(new MailAddress(address.Trim()));
-                            EmailSent = true;
+                            if (address.Trim().Length > 0)
+                            {
+                                message.To.Add(new MailAddress(address.Trim()));
+                                EmailSent = true;
+                            }
                         }
-                    }
 
-                    if (EmailSent)
-                    {
-                        SmtpClient smtpClient = new SmtpClient(host, port);
-                        smtpClient.Send(message);
+                        if (EmailSent)
+                        {
+                            using (SmtpClient smtpClient = new SmtpClient(host, port))
+                            {
+                                smtpClient.Send(message);
+                            }
+                        }
                     }
 
                 }
@@ -70,14 +75,20 @@ namespace PelraLin
         public static T Deserialize<T>(XmlElement element)
         {
             // The root is set from the element itself, so it need not match the root name that T
-            // declares.
+            // declares. A serializer built with a root generates a new assembly each time, so one is
+            // kept for each type and root.
             var reader = element.CreateNavigator().ReadSubtree();
-            var xroot = new XmlRootAttribute(element.LocalName);
-            xroot.Namespace = element.NamespaceURI;
-            XmlSerializer xserializer = new XmlSerializer(typeof(T), xroot);
+            XmlSerializer xserializer = serializers.GetOrAdd(typeof(T).FullName + "|" + element.NamespaceURI + "|" + element.LocalName, key =>
+            {
+                var xroot = new XmlRootAttribute(element.LocalName);
+                xroot.Namespace = element.NamespaceURI;
+                return new XmlSerializer(typeof(T), xroot);
+            });
             var rval = xserializer.Deserialize(reader);
             return (T)rval;
         }
+
+        private static readonly ConcurrentDictionary<string, XmlSerializer> serializers = new ConcurrentDictionary<string, XmlSerializer>();
 
         #endregion
     }

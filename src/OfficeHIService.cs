@@ -234,8 +234,7 @@ namespace PelraLin
         }
 
         /// <summary>
-        /// Thread and host fields are assumed set; if OnStart failed before creating them, these
-        /// calls throw.
+        /// Hosts and threads that OnStart did not get to create are skipped.
         /// </summary>
         protected override void OnStop()
         {
@@ -247,9 +246,15 @@ namespace PelraLin
 
             _jobThread.Stop();
 
-            _soapServiceHost.Close();
+            if (_soapServiceHost != null)
+            {
+                _soapServiceHost.Close();
+            }
 
-            _multiUseSoapServiceHost.Close();
+            if (_multiUseSoapServiceHost != null)
+            {
+                _multiUseSoapServiceHost.Close();
+            }
 
             if (_restServiceHost != null)
             {
@@ -259,9 +264,9 @@ namespace PelraLin
             // Waits up to 60 seconds for the worker threads to end and the hosts to close before
             // stopping SMS processing and the log; the multi-use host is not part of this wait.
             for (int i = 0; i < 60 &&
-                (_sessCleanerThread.IsAlive ||
-                 _batchSearchThread.IsAlive ||        
-                 _soapServiceHost.State != CommunicationState.Closed ||
+                ((_sessCleanerThread != null && _sessCleanerThread.IsAlive) ||
+                 (_batchSearchThread != null && _batchSearchThread.IsAlive) ||
+                 (_soapServiceHost != null && _soapServiceHost.State != CommunicationState.Closed) ||
                     (_restServiceHost != null && _restServiceHost.State != CommunicationState.Closed)); i++)
             {
                 Thread.Sleep(1000);

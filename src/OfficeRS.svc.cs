@@ -185,7 +185,7 @@ namespace PelraLin
             catch (Exception e)
             {
                 RestResponse<GetSchedules> response = ResponseFactory.GetResult<GetSchedules>(RenmeraRestResponseCodes.GeneralError);
-                response.ErrorMessage = e.StackTrace;
+                response.ErrorMessage = e.Message;
 
                 return response;
             }

@@ -7,8 +7,8 @@ namespace PelraLin
     public class ProcessMessages
     {
         /// <summary>
-        /// Skips the tick while the previous run is still going, so one processor never runs twice
-        /// at the same time.
+        /// Skips the tick while the previous run is still queued or going, so one processor never
+        /// runs twice at the same time.
         /// </summary>
         private void timerEvent(object source, ElapsedEventArgs e)
         {
@@ -16,17 +16,22 @@ namespace PelraLin
             {
                 return;
             }
-            if (task != null && task.Status == TaskStatus.Running)
+            // Ticks come on pool threads, so the check and the new task are made under one lock; a
+            // tick that fired just before a stop starts nothing.
+            lock (sync)
             {
-                return;
-            }
+                if (timer == null || !timer.Enabled || (task != null && !task.IsCompleted))
+                {
+                    return;
+                }
 
-            // Created and started separately so the check above sees the newest task.
-            task = new Task(() =>
-            {
-                messageProcessor.ProcessMessages();
-            });
-            task.Start();
+                // Created and started separately so the check above sees the newest task.
+                task = new Task(() =>
+                {
+                    messageProcessor.ProcessMessages();
+                });
+                task.Start();
+            }
         }
 
         public void StartProcessMessages()
@@ -54,13 +59,21 @@ namespace PelraLin
 
         public void StopProcessMessages()
         {
-            if (task != null && task.Status == TaskStatus.Running)
+            // Nothing to stop before Start, after a Start without a processor, or a second time.
+            if (timer == null)
             {
-                // Waits for an in-progress run so the timer is not disposed mid-run. Calling this
-                // before Start throws because timer is null.
-                Task.WaitAll(task);
+                return;
             }
+            // The timer stops first so no tick starts a new run during the wait.
             timer.Stop();
+            lock (sync)
+            {
+                if (task != null && !task.IsCompleted)
+                {
+                    // Waits for a queued or in-progress run so the timer is not disposed mid-run.
+                    Task.WaitAll(task);
+                }
+            }
             timer.Dispose();
             timer = null;
         }
@@ -73,5 +86,6 @@ namespace PelraLin
         IMessageProcessor messageProcessor;
         System.Timers.Timer timer;
         Task task;
+        readonly object sync = new object();
     }
 }

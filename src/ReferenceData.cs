@@ -52,8 +52,8 @@ namespace PelraLin
                 internalUpdateReference(userId, branchCode, "organisationTypeCode", ReferenceDataListType.OrganisationTypeCode);
                 internalUpdateReference(userId, branchCode, "organisationService", ReferenceDataListType.OrganisationService);
                 internalUpdateReference(userId, branchCode, "organisationServiceUnit", ReferenceDataListType.OrganisationServiceUnit);
-                internalUpdateReference(userId, branchCode, "token", ReferenceDataListType.OrganisationServiceUnit);
-                internalUpdateReference(userId, branchCode, "operatingSystem", ReferenceDataListType.OrganisationServiceUnit);
+                internalUpdateReference(userId, branchCode, "token", ReferenceDataListType.Token);
+                internalUpdateReference(userId, branchCode, "operatingSystem", ReferenceDataListType.OperatingSystem);
             }
             catch (Exception x)
             {
@@ -182,11 +182,12 @@ namespace PelraLin
                     );
                     ZedLog.Log(LogCategory.DebugDeep, "Detailed fault: " + msgFault);
                 }
-
+                throw;
             }
             catch (Exception ex)
             {
                 ZedLog.LogError(ex, "GetReferenceList");
+                throw;
             }
             finally
             {

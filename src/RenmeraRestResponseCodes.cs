@@ -44,7 +44,7 @@ namespace PelraLin
         [ResponseCode(ResultCode = -14, ErrorMessage = "Patient Details not Updated")]
         PatientDetailsNotUpdated = 13,
 
-        [ResponseCode(ResultCode = -14, ErrorMessage = "Patient Already Attended")]
+        [ResponseCode(ResultCode = -15, ErrorMessage = "Patient Already Attended")]
         PatientAlreadyAttended = 14,
     }
 }

@@ -150,6 +150,8 @@ namespace PelraLin
                                         DataHelper.GetHPIINumber(requestDetail.searchHPIIRequest.hpiiNumber), null, requestDetail.searchHPIIRequest.familyName, requestDetail.searchHPIIRequest.givenName, null);
                                 throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
                             }
+                            // A fault without detail is reported as an unexpected error.
+                            throw;
                         }
                         finally
                         {
@@ -224,6 +226,8 @@ namespace PelraLin
                                     DataHelper.GetHPIINumber(requestDetail.searchHPIIRequest.hpiiNumber), null, requestDetail.searchHPIIRequest.familyName, requestDetail.searchHPIIRequest.givenName, null);
                             throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
                         }
+                        // A fault without detail is reported as an unexpected error.
+                        throw;
                     }
 
                     if (responseDetail.HICode != String.Empty)

@@ -142,8 +142,6 @@ namespace PelraLin
 						ZedLog.Log(LogCategory.Debug, "Last Soap Response: " + client.SoapMessages.SoapResponse);
 						MessageFault messageFault = faultException.CreateMessageFault();
             
-						// A fault without detail falls through to the finally and then leaves
-						// without setting any error fields.
 						if (messageFault.HasDetail)
 						{
                             System.Xml.XmlElement elm = messageFault.GetDetail<System.Xml.XmlElement>();
@@ -167,6 +165,8 @@ namespace PelraLin
 
 							throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
 						}
+						// A fault without detail is reported as an unexpected error.
+						throw;
 					}
 					finally
 					{
@@ -236,6 +236,8 @@ namespace PelraLin
 
 						throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
 					}
+					// A fault without detail is reported as an unexpected error.
+					throw;
 				}
 				// A code here came from a normal response, not a fault. It is audited first, then
 				// thrown, except for WSE0134.

@@ -414,6 +414,8 @@ namespace PelraLin
                                 HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIONumber(requestDetail.searchHPIORequest.hpioNumber));
                                 throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
                             }
+                            // A fault without detail is reported as an unexpected error.
+                            throw;
                         }
                         finally
                         {
@@ -463,6 +465,8 @@ namespace PelraLin
                             HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIONumber(requestDetail.searchHPIORequest.hpioNumber));
                             throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
                         }
+                        // A fault without detail is reported as an unexpected error.
+                        throw;
                     }
 
                     if (!string.Equals(responseDetail.HICode, String.Empty))

@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using System.Text;
 using System.Configuration;
 using System.Globalization;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -63,9 +64,9 @@ namespace PelraLin
                             {
                                 string ihiNumber = responseDetail.SearchIHIResponse != null ? DataHelper.GetIHINumber(responseDetail.SearchIHIResponse.searchIHIResult.ihiNumber) : "";
 
-                                int auditTrailID = HI.AddAuditTrail(responseDetail.RequestDate, DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()), ihiNumber, patientID, userId, branchCode, responseDetail.HIServiceOperation, responseDetail.HIServiceVersion);
+                                int auditTrailID = HI.AddAuditTrail(responseDetail.RequestDate, DataHelper.GetHITransactionID(responseDetail.TransactionId), ihiNumber, patientID, userId, branchCode, responseDetail.HIServiceOperation, responseDetail.HIServiceVersion);
                                 HI.AddAuditTrailResponseId(auditTrailID, ihiNumber);
-                                HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()), responseDetail.RequestDate, responseDetail.HICode, responseDetail.HIReason, DataHelper.GetIHINumber(request.ihiNumber ?? ""), patientID, request.familyName, request.givenName, request.dateOfBirth);
+                                HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.HICode, responseDetail.HIReason, DataHelper.GetIHINumber(request.ihiNumber ?? ""), patientID, request.familyName, request.givenName, request.dateOfBirth);
 
                                 request.medicareIRN = null;
                                 responseDetail = new SearchIHIResponseDetail();
@@ -331,8 +332,8 @@ namespace PelraLin
                 returnXML.Append("<IHI_NUMBER>" + DataHelper.GetIHINumber(responseDetail.SearchIHIResponse.searchIHIResult.ihiNumber ?? "") + "</IHI_NUMBER>");
                 returnXML.Append("<IHI_RECORD_STATUS>" + (responseDetail.SearchIHIResponse.searchIHIResult.ihiRecordStatusSpecified == false ? "" : responseDetail.SearchIHIResponse.searchIHIResult.ihiRecordStatus.ToString()) + "</IHI_RECORD_STATUS>");
                 returnXML.Append("<IHI_NUMBER_STATUS>" + (responseDetail.SearchIHIResponse.searchIHIResult.ihiStatusSpecified == false ? "" : responseDetail.SearchIHIResponse.searchIHIResult.ihiStatus.ToString()) + "</IHI_NUMBER_STATUS>");
-                returnXML.Append("<FAMILY_NAME>" + (responseDetail.SearchIHIResponse.searchIHIResult.familyName ?? "") + "</FAMILY_NAME>");
-                returnXML.Append("<GIVEN_NAME>" + (responseDetail.SearchIHIResponse.searchIHIResult.givenName ?? "") + "</GIVEN_NAME>");
+                returnXML.Append("<FAMILY_NAME>" + SecurityElement.Escape(responseDetail.SearchIHIResponse.searchIHIResult.familyName ?? "") + "</FAMILY_NAME>");
+                returnXML.Append("<GIVEN_NAME>" + SecurityElement.Escape(responseDetail.SearchIHIResponse.searchIHIResult.givenName ?? "") + "</GIVEN_NAME>");
                 returnXML.Append("<DATE_OF_BIRTH>" + (responseDetail.SearchIHIResponse.searchIHIResult.dateOfBirthSpecified == false ? "" : responseDetail.SearchIHIResponse.searchIHIResult.dateOfBirth.ToString("yyyyMMdd")) + "</DATE_OF_BIRTH>");
                 returnXML.Append("<GENDER>" + (responseDetail.SearchIHIResponse.searchIHIResult.sexSpecified == false ? "" : DataHelper.HISexTypeToRenmeraSexType(responseDetail.SearchIHIResponse.searchIHIResult.sex.ToString())) + "</GENDER>");
                 
@@ -343,10 +344,10 @@ namespace PelraLin
             }
 
             returnXML.Append("<ERROR_CODE>" + (responseDetail.ErrorCode ?? "") + "</ERROR_CODE>");
-            returnXML.Append("<ERROR_MESSAGE>" + (responseDetail.ErrorMessage ?? "") + "</ERROR_MESSAGE>");
+            returnXML.Append("<ERROR_MESSAGE>" + SecurityElement.Escape(responseDetail.ErrorMessage ?? "") + "</ERROR_MESSAGE>");
             returnXML.Append("<CODE>" + (responseDetail.HICode ?? "") + "</CODE>");
             returnXML.Append("<HIGHEST_SEVERITY>" + (responseDetail.HIHighestSeverity ?? "") + "</HIGHEST_SEVERITY>");
-            returnXML.Append("<REASON>" + (responseDetail.HIReason ?? "") + "</REASON>");
+            returnXML.Append("<REASON>" + SecurityElement.Escape(responseDetail.HIReason ?? "") + "</REASON>");
             returnXML.Append("<SEVERITY>" + (responseDetail.HISeverity ?? "") + "</SEVERITY>");
             returnXML.Append("</XML>");
 
@@ -469,6 +470,8 @@ namespace PelraLin
                                                          searchIHIResponseDetail.HISeverity,
                                                          searchIHIResponseDetail.HIReason);
                         }
+                        // A fault without detail is reported as an unexpected error.
+                        throw;
                     }
                     
                     #endregion

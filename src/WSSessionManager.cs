@@ -43,9 +43,12 @@ namespace PelraLin
         /// </summary>
         private void checkSessionsLoaded(int port)
         {
-            if (!initiatedPorts.Contains(port))
+            lock (initiatedPorts)
             {
-                initSessionsFromDatabase(port);
+                if (!initiatedPorts.Contains(port))
+                {
+                    initSessionsFromDatabase(port);
+                }
             }
         }
         private void addSessions(System.Collections.Generic.List<WSSession> sessions)
@@ -73,8 +76,10 @@ namespace PelraLin
         {
             try
             {
-                // setConnectionString switches the shared database connection to this port, so the
-                // query below reads that port's database.
+                // setConnectionString switches this thread's database connection to this port, so
+                // the query below reads that port's database. The lock keeps the cleaner and the
+                // request threads from loading a port twice.
+                lock (initiatedPorts)
                 if ((!initiatedPorts.Contains(port)) && OfficeDBConnection.setConnectionString(port))
                 {
                     var sessions = WSSessionRepository.getSessions(System.DateTime.Now.AddMinutes(-1 * sessionExpireMins));

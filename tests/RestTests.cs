@@ -397,7 +397,7 @@ namespace PelraLin.Tests
             Assert.Equal(75.5m, Sql("select Payment_Amount from Progress_Notes where Activity_ID = @Id and Doctor_Code = 'JS' and Notes_Date = @Date",
                 "Id", attended.Details.ActivityId, "Date", DateTime.ParseExact(attended.Details.ProgressNotesDate, "yyyy-MM-dd", null)));
 
-            Assert.Equal(-14, rs.AddPatientAttendance(arrival, Port).Result);
+            Assert.Equal(-15, rs.AddPatientAttendance(arrival, Port).Result);
             Assert.Equal(1, Convert.ToInt32(Sql("select count(*) from Clinic_Activity where Appointment_ID = @Id", "Id", id)));
             int cancelled = Slot(day.AddMinutes(30));
             rs.DeleteCancelAppointment((uint)cancelled, Port);

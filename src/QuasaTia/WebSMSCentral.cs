@@ -72,7 +72,7 @@ namespace QuasaTia
                         System.Web.HttpUtility.UrlEncode(configDetails.SMS_UserName),
                         System.Web.HttpUtility.UrlEncode(configDetails.SMS_Password),
                         System.Web.HttpUtility.UrlEncode(configDetails.SMS_Sender),
-                        recipient.Mobile_Number,
+                        System.Web.HttpUtility.UrlEncode(recipient.Mobile_Number),
                         System.Web.HttpUtility.UrlEncode(recipient.Reference),
                         System.Web.HttpUtility.UrlEncode(message),
                         System.Web.HttpUtility.UrlEncode(replyType),
@@ -86,9 +86,8 @@ namespace QuasaTia
             request.ContentType = "application/x-www-form-urlencoded";
             request.ContentLength = data.Length;
             request.Method = "POST";
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
+            using (System.IO.Stream stream = request.GetRequestStream())
+                stream.Write(data, 0, data.Length);
 
             // Get the respsonse
             using (System.Net.WebResponse response = request.GetResponse())
@@ -163,9 +162,8 @@ namespace QuasaTia
             request.ContentType = "application/x-www-form-urlencoded";
             request.ContentLength = data.Length;
             request.Method = "POST";
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
+            using (System.IO.Stream stream = request.GetRequestStream())
+                stream.Write(data, 0, data.Length);
 
             // Get the response
             using (System.Net.WebResponse response = request.GetResponse())
@@ -257,9 +255,8 @@ namespace QuasaTia
             request.ContentType = "application/x-www-form-urlencoded";
             request.ContentLength = data.Length;
             request.Method = "POST";
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
+            using (System.IO.Stream stream = request.GetRequestStream())
+                stream.Write(data, 0, data.Length);
 
             // Get the respsonse
             using (System.Net.WebResponse response = request.GetResponse())
@@ -275,10 +272,9 @@ namespace QuasaTia
 
                         System.Xml.XmlNode node1 = xd.DocumentElement;
                         
-                        // Parsed as float, then widened to double, so very precise balances lose
-                        // digits; NumberStyles.Any accepts currency symbols and thousands
-                        // separators.
-                        balance = float.Parse(node1.InnerText, System.Globalization.NumberStyles.Any);
+                        // NumberStyles.Any accepts currency symbols and thousands separators; the
+                        // gateway writes the balance with a dot, whatever the host's culture.
+                        balance = double.Parse(node1.InnerText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
                         errorCode = "0";
                         errorMessage = "";
                     }

@@ -65,7 +65,7 @@ namespace QuasaTia
                         System.Web.HttpUtility.UrlEncode(configDetails.SMS_UserName), 
                         System.Web.HttpUtility.UrlEncode(configDetails.SMS_Password),
                         System.Web.HttpUtility.UrlEncode(configDetails.SMS_Sender), 
-                        recipient.Mobile_Number, 
+                        System.Web.HttpUtility.UrlEncode(recipient.Mobile_Number), 
                         System.Web.HttpUtility.UrlEncode(recipient.Reference),
                         System.Web.HttpUtility.UrlEncode(message));
             byte[] data = System.Text.Encoding.UTF8.GetBytes(postData);
@@ -75,9 +75,8 @@ namespace QuasaTia
             request.ContentType = "application/x-www-form-urlencoded";
             request.ContentLength = data.Length;
             request.Method = "POST";
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
+            using (System.IO.Stream stream = request.GetRequestStream())
+                stream.Write(data, 0, data.Length);
 
             // Get the respsonse
             using (System.Net.WebResponse response = request.GetResponse())
@@ -137,9 +136,8 @@ namespace QuasaTia
             request.ContentType = "application/x-www-form-urlencoded";
             request.ContentLength = data.Length;
             request.Method = "POST";
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
+            using (System.IO.Stream stream = request.GetRequestStream())
+                stream.Write(data, 0, data.Length);
 
             // Get the response
             using (System.Net.WebResponse response = request.GetResponse())
@@ -205,9 +203,8 @@ namespace QuasaTia
             request.ContentType = "application/x-www-form-urlencoded";
             request.ContentLength = data.Length;
             request.Method = "POST";
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
+            using (System.IO.Stream stream = request.GetRequestStream())
+                stream.Write(data, 0, data.Length);
 
             // Get the respsonse
             using (System.Net.WebResponse response = request.GetResponse())
@@ -227,9 +224,8 @@ namespace QuasaTia
                     }
                     else
                     {
-                        // Parsed with the current culture, unlike SMS Central, which allows any
-                        // number style.
-                        balance = float.Parse(res);
+                        // The gateway writes the balance with a dot, whatever the host's culture.
+                        balance = double.Parse(res, System.Globalization.CultureInfo.InvariantCulture);
                         errorCode = "0";
                         errorMessage = "";
                     }

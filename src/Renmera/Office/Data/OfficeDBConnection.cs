@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.Data.Common;
 using System.Globalization;
@@ -6,8 +7,8 @@ using FirebirdSql.Data.FirebirdClient;
 namespace Renmera.Office.Data
 {
     /// <summary>
-    /// The Office (Firebird) database the data layer works on: one path shared by the process,
-    /// switched per request to the practice (port) being served.
+    /// The Office (Firebird) database the data layer works on: switched per request, on the
+    /// request's own thread, to the practice (port) being served.
     /// </summary>
     public static class OfficeDBConnection
     {
@@ -23,8 +24,18 @@ namespace Renmera.Office.Data
 
         /// <summary>
         /// The database path, "host:path" or a local path, as [SessionN] PatientsDatabasePath gives it.
+        /// Each thread keeps the path it set, so concurrent requests do not switch each other's
+        /// database; a thread that set none reads the path set last by any thread.
         /// </summary>
-        public static string OfficeDBConnectionString { get; set; }
+        public static string OfficeDBConnectionString
+        {
+            get { return threadConnectionString ?? lastConnectionString; }
+            set { threadConnectionString = value; lastConnectionString = value; }
+        }
+
+        [ThreadStatic]
+        private static string threadConnectionString;
+        private static string lastConnectionString;
 
         // Read once, when the class is first used: under Mono the first use of System.Web in a
         // second AppDomain (a test runner's) empties AppSettings.

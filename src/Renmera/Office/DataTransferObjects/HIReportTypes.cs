@@ -43,7 +43,9 @@ namespace Renmera.Office.DataTransferObjects
         ProviderSpecialisation,
         OrganisationTypeCode,
         OrganisationService,
-        OrganisationServiceUnit
+        OrganisationServiceUnit,
+        Token,
+        OperatingSystem
     }
 
     /// <summary>
