@@ -93,6 +93,25 @@ namespace PelraLin.Tests
         }
 
         [Fact]
+        public void PopulateRecordsAServiceFaultAgainstEachPatientSent()
+        {
+            Prepare(1);
+            int patientId = AddPatient("John", "Citizen", "M", "1970-01-01", JohnMedicare, "1");
+            object url = HI.Scalar("select first 1 HI_Service_URL from HI_Configuration");
+            // The stand-in answers a fault when the directory cannot be read.
+            HI.Execute("update HI_Configuration set HI_Service_URL = 'file:///nonexistent/HIDirectory.xml'");
+            try
+            {
+                new BatchPopulateIHI().BatchSearchIHIProcess();
+            }
+            finally
+            {
+                HI.Execute("update HI_Configuration set HI_Service_URL = @U", "U", url);
+            }
+            Assert.Equal(1, Count("select count(*) from HI_Audit_Error where Patient_ID = @P and Error_Code = 'WSE0000' and Error_Message like '%cannot be read%'", "P", patientId));
+        }
+
+        [Fact]
         public void VerifyReportsAChangedIhiAndLeavesAnUnchangedOne()
         {
             Prepare(2);

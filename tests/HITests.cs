@@ -187,6 +187,10 @@ namespace PelraLin.Tests
             var providerTypes = HI.Query("select Code from HI_Reference_Data where List_Type = 0 order by Code", r => r.GetString(0));
             Assert.Equal(new[] { "MED", "NUR", "PHA" }, providerTypes.ToArray());
             Assert.Equal("Clinic", HI.Scalar("select Description from HI_Reference_Data where List_Type = 5 and Code = 'CLIN'"));
+            // Tokens and operating systems keep lists of their own.
+            Assert.Equal(1, Count("select count(*) from HI_Reference_Data where List_Type = 5"));
+            Assert.Equal("PKI", HI.Scalar("select Code from HI_Reference_Data where List_Type = 6"));
+            Assert.Equal("Windows", HI.Scalar("select Code from HI_Reference_Data where List_Type = 7"));
         }
 
         [Fact]
@@ -200,6 +204,30 @@ namespace PelraLin.Tests
             ws.SearchIHI(IhiRequest("<IHI_NUMBER>" + ihi + "</IHI_NUMBER>", "Smith", "Mary", "F", "19480512"));
             Assert.Equal("OK", ws.GetLastIHIRequestStatus(ihi, TestEnv.Database));
             Assert.Equal("OK", ws.GetLastIHIRequestStatus("8003608166699999", TestEnv.Database));
+
+            // A concurrent call naming another database does not switch this call's database.
+            int failures = 0;
+            var other = new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 40; i++)
+                    try { new OfficeHIWS().GetLastIHIRequestStatus(ihi, "localhost:/nonexistent/other.fdb"); } catch (Exception) { }
+            });
+            other.Start();
+            for (int i = 0; i < 40; i++)
+                try { ws.GetLastIHIRequestStatus(ihi, TestEnv.Database); } catch (Exception) { failures++; }
+            other.Join();
+            Assert.Equal(0, failures);
+        }
+
+        [Fact]
+        public void AuditHelpersTakeAnIdWithoutGuidAndAResultWithoutHpii()
+        {
+            Assert.Matches("^[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}$", DataHelper.GetHITransactionID("message-1"));
+            // A status without an HPII, as a search that finds no match may answer, audits nothing more.
+            HICommon.CreateAuditForOutOfDirectoryResponse(0, new nehta.mcaR50.ProviderSearchForProviderIndividual.searchForProviderIndividualResponse
+            {
+                searchForProviderIndividualResult = new nehta.mcaR50.ProviderSearchForProviderIndividual.searchForProviderIndividualResult { status = "I" }
+            });
         }
     }
 }

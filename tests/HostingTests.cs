@@ -54,6 +54,14 @@ namespace PelraLin.Tests
         }
 
         [Fact]
+        public void StopOfAServiceWhoseStartCreatedNothingStopsTheLog()
+        {
+            TestEnv.Init();
+            Run(new OfficeHIService(), "OnStop");
+            Assert.False(Renmera.Common.ZedLog.IsLogging());
+        }
+
+        [Fact]
         public void CertificateIsAddedToTheNamedStoreAndFoundBySerialNumber()
         {
             TestEnv.Init();

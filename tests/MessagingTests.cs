@@ -333,6 +333,36 @@ namespace PelraLin.Tests
             }
         }
 
+        class SlowProcessor : IMessageProcessor
+        {
+            public int Runs, Running, MostAtOnce;
+            public void ReadTimerConfigValues() { }
+            public int TimerIntervalInSeconds() { return 3600; }
+            public void ProcessMessages()
+            {
+                lock (this) MostAtOnce = Math.Max(MostAtOnce, ++Running);
+                Thread.Sleep(300);
+                lock (this) { Running--; Runs++; }
+            }
+        }
+
+        [Fact]
+        public void ProcessMessages_ATickWhileTheRunIsQueuedStartsNoOther_AndStopWaitsForTheRun()
+        {
+            var processor = new SlowProcessor();
+            var messages = new ProcessMessages(processor);
+            messages.StartProcessMessages();
+            MethodInfo tick = typeof(ProcessMessages).GetMethod("timerEvent", BindingFlags.Instance | BindingFlags.NonPublic);
+            // A second tick while the first run is still queued.
+            tick.Invoke(messages, new object[] { null, null });
+            tick.Invoke(messages, new object[] { null, null });
+            messages.StopProcessMessages();
+            Assert.Equal(1, processor.Runs);
+            Thread.Sleep(700);
+            Assert.Equal(1, processor.Runs);
+            Assert.Equal(1, processor.MostAtOnce);
+        }
+
         [Fact]
         public void InvalidClinicConfig_IsRetriedBySender_AndFailsImmediateSend()
         {
@@ -379,6 +409,11 @@ namespace PelraLin.Tests
                "'See <Dr Name> at <Clinic Name> on <Appt Date/Time (24hr)>, call <Clinic Phone>')", clinic, type);
             int due = Appointment(clinic, patient.Item1, type, 1);
             int later = Appointment(clinic, patient.Item1, type, 2);
+            // A doctor without a title is named, and a clinic without a template leaves the others their reminders.
+            Db("update or insert into Treating_Doctors (Doctor_Code, Given_Name, Family_Name, Clinic_Code) values ('ZZ', 'Ann', 'Lee', 'MAIN') matching (Doctor_Code)");
+            int noTitle = Appointment(clinic, patient.Item1, type, 1);
+            Db("update Unified_Appointments set Doctor_Code = 'ZZ' where Appointment_ID = @p0", noTitle);
+            int noTemplate = Appointment(Clinic(null), patient.Item1, type, 1);
             // Other tests' appointments under the sample schedule are not this test's concern.
             Db("update Reminder_Schedule set Active = 'N' where Reminder_Schedule_ID <> @p0", schedule);
 
@@ -386,9 +421,11 @@ namespace PelraLin.Tests
             new AutoSendApptReminders().ProcessMessages();
 
             string expected = "See Dr John Smith at Clinic " + clinic + " on " + DateTime.Today.AddDays(1).ToString("dd/MM/yyyy") + " at 10:00, call 0298765432";
-            Assert.Equal(1, Convert.ToInt32(Db("select count(*) from Messages where Reminder_Schedule_ID = @p0", schedule)));
-            Assert.Equal(expected, Convert.ToString(Db("select Message from Messages where Reminder_Schedule_ID = @p0", schedule)));
+            Assert.Equal(2, Convert.ToInt32(Db("select count(*) from Messages where Reminder_Schedule_ID = @p0", schedule)));
+            Assert.Equal(expected, Convert.ToString(Db("select first 1 Message from Messages where Reminder_Schedule_ID = @p0 order by Message_ID", schedule)));
             Assert.Equal(due.ToString(), Row("Appointment_ID", expected));
+            Assert.Equal(noTitle.ToString(), Row("Appointment_ID", expected.Replace("Dr John Smith", "Ann Lee")));
+            Assert.Equal("", Convert.ToString(Db("select SMS_Sent_Datetime from Unified_Appointments where Appointment_ID = @p0", noTemplate)));
             Assert.Equal("1100", Row("Status", expected));
             Assert.Equal("1204", Convert.ToString(Db("select Category_ID from Messages where Reminder_Schedule_ID = @p0", schedule)));
             Assert.NotEqual("", Convert.ToString(Db("select SMS_Sent_Datetime from Unified_Appointments where Appointment_ID = @p0", due)));
@@ -427,12 +464,21 @@ namespace PelraLin.Tests
                 var reminders = SentReminders(gateway, true, 1);
                 var sent = Tuple.Create(reminders.Item1, reminders.Item2, reminders.Item3[0]);
                 replies = Reply(WebSMS.InternationalPhoneNumber(sent.Item2), "No thanks");
+                // A slot linked to the appointment is cancelled and logged with it; the slot the
+                // appointment links to is neither.
+                int other = Patient().Item1;
+                int linked = Appointment(sent.Item1, other, 1, 3), slot = Appointment(sent.Item1, other, 1, 3);
+                Db("update Unified_Appointments set Linked_To = @p0 where Appointment_ID = @p1", sent.Item3, linked);
+                Db("update Unified_Appointments set Linked_To = @p0 where Appointment_ID = @p1", slot, sent.Item3);
 
                 RunReceiver(sent.Item1);
 
                 Assert.Equal("CA", Convert.ToString(Db("select Status_Code from Unified_Appointments where Appointment_ID = @p0", sent.Item3)));
                 Assert.Equal("1004", Convert.ToString(Db("select Cancellation_Reason from Unified_Appointments where Appointment_ID = @p0", sent.Item3)));
                 Assert.Equal(1, Convert.ToInt32(Db("select count(*) from Appointment_Action_Log where Appointment_ID = @p0 and Action_Type_ID = 5", sent.Item3)));
+                Assert.Equal("CA", Convert.ToString(Db("select Status_Code from Unified_Appointments where Appointment_ID = @p0", linked)));
+                Assert.Equal(1, Convert.ToInt32(Db("select count(*) from Appointment_Action_Log where Appointment_ID = @p0", linked)));
+                Assert.Equal(0, Convert.ToInt32(Db("select count(*) from Appointment_Action_Log where Appointment_ID = @p0", slot)));
                 Assert.Equal("1302", Row("Response_Status_ID", "Reminder " + sent.Item3));
                 Assert.Equal("1202", Convert.ToString(Db("select M.Category_ID from Messages M join Message_Patients R on R.Message_ID = M.Message_ID " +
                     "where M.Message = 'No thanks' and R.Appointment_ID = @p0", sent.Item3)));
@@ -505,8 +551,9 @@ namespace PelraLin.Tests
                     : b.Contains("ACTION=balance") ? "<balance>7</balance>" : sendReply)))
                 {
                     IWebSMS client = Client(provider, gateway);
-                    var result = Run(client, "61412345678");
+                    var result = Run(client, "+61412345678");
                     Assert.Equal("0|0", result.Item1);
+                    Assert.Equal("+61412345678", gateway.Sent.Single()["RECIPIENT"]);
                     Assert.Equal("0|", result.Item2);
                     Assert.Equal("61412345678", result.Item3.Single().Mobile_Number);
                     Assert.Equal("Yes", result.Item3.Single().Message_Text);
@@ -530,13 +577,28 @@ namespace PelraLin.Tests
             using (var gateway = new Gateway((m, p, b) => Ok(p.EndsWith("replies") ? "0,1,0412345678,Yes,2026-03-05T14:07" : b.Contains("ORIGINATOR") ? "0" : "-1002 Bad login")))
             {
                 IWebSMS client = Client("2", gateway);
-                var result = Run(client, "61412345678");
+                var result = Run(client, "+61412345678");
                 Assert.Equal("0|0", result.Item1);
+                Assert.Contains("RECIPIENT=%2b61412345678&", gateway.Requests[0].Item3, StringComparison.OrdinalIgnoreCase);
                 Assert.Equal("61412345678", result.Item3.Single().Mobile_Number);
                 double balance;
                 string code, message;
                 client.CheckSMSBalance(out balance, out code, out message);
                 Assert.Equal("1002|Bad login", code + "|" + message);
+
+                // The balance is read the same under a culture whose decimal separator is a comma.
+                gateway.Responder = (m, p, b) => Ok("12.5");
+                var culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    client.CheckSMSBalance(out balance, out code, out message);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+                Assert.Equal(12.5, balance);
             }
 
             // MessageMedia: 202 accepted, JSON replies confirmed afterwards, HTTP errors, no balance.

@@ -29,6 +29,7 @@ namespace PelraLin.Tests
         {
             lock (sync)
             {
+                OfficeDBConnection.OfficeDBConnectionString = Database;
                 if (OfficeDir != null)
                     return;
                 ServicePort = FreePort();
@@ -42,7 +43,6 @@ namespace PelraLin.Tests
                     "[Session1]\nPatientsDatabasePath=" + Database + "\nServerPort=" + ServerPort + "\n" +
                     "[RenmeraClinicalService]\nPort=9812\n");
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Renmera Office Instances", "OfficeServerLocation", dir);
-                OfficeDBConnection.OfficeDBConnectionString = Database;
                 OfficeDir = dir;
             }
         }
