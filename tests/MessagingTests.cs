@@ -186,7 +186,7 @@ namespace PelraLin.Tests
         }
 
         [Fact]
-        public void J18_SendEmail_ThroughSmtpServer_AndEmptyHostIsReported()
+        public void SendEmail_ThroughSmtpServer_AndEmptyHostIsReported()
         {
             TestEnv.Init();
             var smtp = new TcpListener(IPAddress.Loopback, 0);
@@ -232,7 +232,7 @@ namespace PelraLin.Tests
         }
 
         [Fact]
-        public void J19_SendSMS_QueuedWaits_ImmediateIsSentAndRecorded()
+        public void SendSMS_QueuedWaits_ImmediateIsSentAndRecorded()
         {
             TestEnv.Init();
             using (var gateway = new Gateway((m, p, b) => Ok("0")))
@@ -263,7 +263,7 @@ namespace PelraLin.Tests
         }
 
         [Fact]
-        public void J20_CheckSMSBalance_AnswersGatewayBalanceOrError()
+        public void CheckSMSBalance_AnswersGatewayBalanceOrError()
         {
             TestEnv.Init();
             using (var gateway = new Gateway((m, p, b) => Ok(b.Contains("PASSWORD=pw&") ? "<balance>42.5</balance>"
@@ -280,7 +280,7 @@ namespace PelraLin.Tests
         }
 
         [Fact]
-        public void J42_Sender_SendsDueQueuedMessages()
+        public void Sender_SendsDueQueuedMessages()
         {
             TestEnv.Init();
             using (var gateway = new Gateway((m, p, b) => Ok("0")))
@@ -396,7 +396,7 @@ namespace PelraLin.Tests
         }
 
         [Fact]
-        public void J43_AutoSendApptReminders_QueuesEachDueReminderOnce_WithMergeFields()
+        public void AutoSendApptReminders_QueuesEachDueReminderOnce_WithMergeFields()
         {
             TestEnv.Init();
             string clinic = Clinic(null);
@@ -455,7 +455,7 @@ namespace PelraLin.Tests
         }
 
         [Fact]
-        public void J44_Receiver_LinksCancelToAppointment_AndAutoCancels()
+        public void Receiver_LinksCancelToAppointment_AndAutoCancels()
         {
             TestEnv.Init();
             string replies = "<messages></messages>";
