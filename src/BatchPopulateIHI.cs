@@ -49,7 +49,7 @@ namespace PelraLin
                             exceptionCode = BatchSearchExceptionReportExceptionType.KeyNotMatch;
                             break;
                         // key is not unique
-                        case "01439":
+                        case HIServiceConstants.IHISearchNoMatchErrorCode:
                             exceptionCode = BatchSearchExceptionReportExceptionType.KeyNotUnique;
                             break;
                     }
@@ -85,7 +85,7 @@ namespace PelraLin
 
                         Renmera.Office.Data.Patient.UpdatePatientIhiLastSearched(false, patient.PatientID, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus));
 
-                        Renmera.Office.Data.HI.AddAuditBatchUpdateReport(0, transactionID, requestDate, patient, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus));
+                        Renmera.Office.Data.HI.AddAuditBatchUpdateReport((int)HIUpdateBatchType.BatchPopulate, transactionID, requestDate, patient, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus));
 
                         if (exists != null)
                         {

@@ -63,7 +63,7 @@ namespace PelraLin
                 {
                     // Error 01439 means no IHI was found; the patient is stamped as searched with
                     // no IHI and reported as ItemHasNoIhi rather than as a general error.
-                    if (patientResponse.ErrorCode.ToUpper() == "01439")
+                    if (patientResponse.ErrorCode.ToUpper() == HIServiceConstants.IHISearchNoMatchErrorCode)
                     {
                         Patient.UpdatePatientIhiLastSearched(true, patient.PatientID, null, null, null);
                         Renmera.Office.Data.HI.AddAuditBatchUpdateReport((int)HIUpdateBatchType.BatchSearch, transactionID, requestDate, patient, null, null, null, patient.EHealthID, patient.EHealthIDRecordStatus, patient.EHealthIDNumberStatus);
@@ -81,7 +81,7 @@ namespace PelraLin
                 // Closed and deceased responses carry no IHI, so the stored IHI is copied in with
                 // a Retired or Expired number status. This makes the status comparison below
                 // detect a change. The stored record status must be non-null, or the cast throws.
-                if (string.Compare(patientResponse.ErrorCode, "01614", true) == 0)
+                if (string.Compare(patientResponse.ErrorCode, HIServiceConstants.IHISearchIHIRetiredErrorCode, true) == 0)
                 {
                     //IHI has been Closed
                     patientResponse.Ihi = patient.EHealthID;
@@ -89,7 +89,7 @@ namespace PelraLin
                     patientResponse.IhiRecordStatus = ((IHIRecordStatus)patient.EHealthIDRecordStatus).ToString();
                 }
 
-                if (string.Compare(patientResponse.ErrorCode, "01613", true) == 0)
+                if (string.Compare(patientResponse.ErrorCode, HIServiceConstants.IHISearchIHIExpiredErrorCode, true) == 0)
                 {
                     //IHI has been Deceased
                     patientResponse.Ihi = patient.EHealthID;

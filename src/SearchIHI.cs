@@ -55,7 +55,7 @@ namespace PelraLin
                     }
                     catch (HIServiceException)
                     {
-                        if (string.Compare(responseDetail.HICode, "01439", true) == 0 &&
+                        if (string.Compare(responseDetail.HICode, HIServiceConstants.IHISearchNoMatchErrorCode, true) == 0 &&
                             string.Compare(responseDetail.HIReason, "(INFORMATION) No Healthcare Individual records have been found.", true) == 0)
                         {
                             // If we are searching by Medicare No
@@ -437,7 +437,7 @@ namespace PelraLin
                         ZedLog.Log(LogCategory.Detail, "Last Soap Request: " + searchClient.SoapMessages.SoapRequest);
                         ZedLog.Log(LogCategory.Detail, "Last Soap Response: " + searchClient.SoapMessages.SoapResponse);
 
-                        searchIHIResponseDetail.ErrorCode = "01615";
+                        searchIHIResponseDetail.ErrorCode = HIServiceConstants.IHISearchIHIValidationErrorCode;
                         searchIHIResponseDetail.ErrorMessage = argExcep.Message;
 
                         throw new HIServiceException(searchIHIResponseDetail.HIHighestSeverity,

@@ -215,9 +215,9 @@ namespace PelraLin
                                                          ", Action_Status = case \n\r" +
                                                          "    when " + New_No_Of_Attempts + " < @AttemptLimit then\n\r" +
                                                          "        (select Value_ID as Action_Status from Lookup_Values \n\r" +
-                                                         "        where Category_ID = 14 and Category_Value_ID = " + 0.ToString() + ") \n\r" +
+                                                         "        where Category_ID = 14 and Category_Value_ID = " + ((int)ActionStatus.NoActionRequired).ToString() + ") \n\r" +
                                                          "    else (select Value_ID as Action_Status from Lookup_Values \n\r" +
-                                                         "        where Category_ID = 14 and Category_Value_ID = " + 1.ToString() + ") \n\r" +
+                                                         "        where Category_ID = 14 and Category_Value_ID = " + ((int)ActionStatus.ActionRequired).ToString() + ") \n\r" +
                                                          "  end \n\r" +
                                                          ", Message_Address = @MobileNumber \n\r";
 

@@ -25,7 +25,7 @@ namespace Renmera.Office.DataTransferObjects
     }
 
     /// <summary>
-    /// Which batch wrote an update report row; the populate batch passes 0.
+    /// Which batch wrote an update report row.
     /// </summary>
     public enum HIUpdateBatchType
     {
