@@ -364,9 +364,7 @@ namespace PelraLin
                         throw new OfficeHIException("IHI0007", "Error: Not enough information provided to perform an IHI Search");
                     }
 
-                    string transactionId = "";
-
-                    transactionId = DataHelper.GetHITransactionID(transactionId);
+                    string transactionId = DataHelper.GetHITransactionID("");
 
                     if (!String.IsNullOrEmpty(patient.EHealthID))
                     {
@@ -389,10 +387,7 @@ namespace PelraLin
                     BatchSearchIHIPatientResponse patientResponse = new BatchSearchIHIPatientResponse();                    
                     patientResponse.PatientID = patient.PatientID;
 
-                    string transactionId = "";
-                    transactionId = DataHelper.GetHITransactionID(transactionId);
-
-                    patientResponse.TransactionID = transactionId;
+                    patientResponse.TransactionID = DataHelper.GetHITransactionID("");
                     patientResponse.ErrorCode = ex.Code;
                     patientResponse.ErrorMessage = ex.Message;
 

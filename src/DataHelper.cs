@@ -68,8 +68,7 @@ namespace PelraLin
             string id = m[0].Groups[0].Value;
             // Parsing and re-formatting puts the id in the "D" form, upper case, so for example
             // "abcdef01-..." comes out as "ABCDEF01-...".
-            string out_ID = new Guid(id).ToString().ToUpper();
-            return out_ID;
+            return new Guid(id).ToString().ToUpper();
 
             #endregion
         }
@@ -338,7 +337,7 @@ namespace PelraLin
             // already ensured a length of 16.
             int[] chars = new int[15];
             int[] doubledChars = new int[15];
-            int totalSum = 0, nextNumberEndingInZero, result = 0, lastNumConverted;
+            int totalSum = 0, nextNumberEndingInZero, lastNumConverted;
             bool retVal = false;
             try
             {

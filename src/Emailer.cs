@@ -161,20 +161,17 @@ namespace PelraLin
         private MemoryStream GetStreamFromBase64String(String aBase64Data)
         {
             byte[] bytes = Convert.FromBase64String(aBase64Data);
-            MemoryStream stream = new MemoryStream(bytes);
-            return stream;
+            return new MemoryStream(bytes);
         }
 
         public Attachment GetAttachmentFromStream(MemoryStream aStream, string aFileName)
         {
-            Attachment att = new Attachment(aStream, aFileName);
-            return att;
+            return new Attachment(aStream, aFileName);
         }
 
         public Attachment GetAttachmentFromFileName(string aFileName)
         {
-            Attachment att = new Attachment(aFileName);
-            return att;
+            return new Attachment(aFileName);
         }
 
     }

@@ -84,8 +84,7 @@ namespace PelraLin
                 xroot.Namespace = element.NamespaceURI;
                 return new XmlSerializer(typeof(T), xroot);
             });
-            var rval = xserializer.Deserialize(reader);
-            return (T)rval;
+            return (T)xserializer.Deserialize(reader);
         }
 
         private static readonly ConcurrentDictionary<string, XmlSerializer> serializers = new ConcurrentDictionary<string, XmlSerializer>();

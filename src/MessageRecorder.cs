@@ -138,7 +138,7 @@ returning Message_ID", conn))
                 // Ids of zero or below are stored as null rather than as a false foreign key.
                 DbUtils.AddParameter(cmd, "Patient_ID", recipient.Patient_ID <= 0 ? (int?)null : recipient.Patient_ID);
                 DbUtils.AddParameter(cmd, "Status", recipient.Status);
-                DbUtils.AddParameter(cmd, "Response_Status_ID", (int)recipient.ResponseStatus);
+                DbUtils.AddParameter(cmd, "Response_Status_ID", recipient.ResponseStatus);
                 DbUtils.AddParameter(cmd, "Action_Status", recipient.ActionStatusCode);
                 // Ids on the recipient take precedence over the method arguments; a default of -1
                 // stores null.

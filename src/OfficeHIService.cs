@@ -86,7 +86,7 @@ namespace PelraLin
         /// </summary>
         private void initSoapServiceHost(string port)
         {
-            var baseAddress = new Uri("http://" + Dns.GetHostName().ToString() + ":" + port + "/OfficeHIWS");
+            var baseAddress = new Uri("http://" + Dns.GetHostName() + ":" + port + "/OfficeHIWS");
 
             _soapServiceHost = new ServiceHost(typeof(OfficeHIWS), baseAddress);
 
@@ -100,7 +100,7 @@ namespace PelraLin
         /// </summary>
         private void initMultiUseSoapService(string port)
         {
-            var baseAddress = new Uri("http://" + Dns.GetHostName().ToString() + ":" + port + "/MultiUseWS");
+            var baseAddress = new Uri("http://" + Dns.GetHostName() + ":" + port + "/MultiUseWS");
 
             _multiUseSoapServiceHost = new ServiceHost(typeof(MultiUseWS), baseAddress);
 
@@ -115,7 +115,7 @@ namespace PelraLin
         /// </summary>
         private void initRestServiceHost(string port)
         {
-            var baseAddress = new Uri("http://" + Dns.GetHostName().ToString() + ":" + port + "/api/");
+            var baseAddress = new Uri("http://" + Dns.GetHostName() + ":" + port + "/api/");
 
             _restServiceHost = new WebServiceHost(typeof(OfficeRS), baseAddress);
 

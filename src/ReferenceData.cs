@@ -150,11 +150,6 @@ namespace PelraLin
                         qualifiedUserId,
                         null, hiClientCert, serverCert);
 
-            // Create Parameter Request
-            nehta.mcaR32.ProviderReadReferenceData.readReferenceDataRequest req = new nehta.mcaR32.ProviderReadReferenceData.readReferenceDataRequest();
-            req.readReferenceData = new String[1];
-            req.readReferenceData[0] = elementName;
-
             try
             {
                 nehta.mcaR32.ProviderReadReferenceData.readReferenceDataResponse res = client.ReadReferenceData(new string[] { elementName });

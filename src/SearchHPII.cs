@@ -58,9 +58,7 @@ namespace PelraLin
             }
 
             // Build response XML
-            String responseXML = HICommon.PrepareResponseXML(searchHPIIResponseDetail);
-
-            return responseXML;
+            return HICommon.PrepareResponseXML(searchHPIIResponseDetail);
         }
 
         //**************************************************** Request Directory Section

@@ -68,9 +68,7 @@ namespace PelraLin
 				ZedLog.Log(LogCategory.Information, "End SearchHPII");
 			}
 
-			string responseXML = HICommon.PrepareResponseXML(responseDetail);
-			
-			return responseXML;
+			return HICommon.PrepareResponseXML(responseDetail);
 		}
 
 		/// <summary>
@@ -160,7 +158,7 @@ namespace PelraLin
 							// if even the code is empty, the message text becomes the code so the
 							// caller still sees an error.
 							if ( responseDetail.ErrorMessage.Length == 0 ) responseDetail.ErrorMessage = messageFault.Reason.ToString();
-							if ( ( responseDetail.ErrorCode.Length == 0 ) && ( responseDetail.ErrorMessage.Length != 0 ) ) 	responseDetail.ErrorCode = responseDetail.ErrorMessage.ToString();
+							if ( ( responseDetail.ErrorCode.Length == 0 ) && ( responseDetail.ErrorMessage.Length != 0 ) ) 	responseDetail.ErrorCode = responseDetail.ErrorMessage;
 							Renmera.Office.Data.HI.AddAuditError(responseDetail.TransactionId == null ? "" : DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIINumber(requestDetail.searchHPIIOutOfDirectoryRequest.hpiiNumber), null, requestDetail.searchHPIIOutOfDirectoryRequest.familyName, requestDetail.searchHPIIOutOfDirectoryRequest.givenName == null ? null : requestDetail.searchHPIIOutOfDirectoryRequest.givenName[0], null);
 
 							throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
@@ -204,8 +202,7 @@ namespace PelraLin
                             // search again.
                             if (responseDetail.HICode.Equals("WSE0134")) /* Code for HPIO has changed */
                             {
-                                string hpioOut = response.searchForProviderIndividualResult.hpiiNumber;
-                                responseDetail.ResolvedHPII = hpioOut;
+                                responseDetail.ResolvedHPII = response.searchForProviderIndividualResult.hpiiNumber;
                             }
 
                             responseDetail.ErrorCode = responseDetail.HICode;

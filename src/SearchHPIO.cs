@@ -78,8 +78,7 @@ namespace PelraLin
                 ZedLog.Log(LogCategory.INFO, "End SearchHPIO");
             }
 
-            string response = PrepareResponseXML(responseDetail);
-            return response;
+            return PrepareResponseXML(responseDetail);
 
         }
 
@@ -199,7 +198,7 @@ namespace PelraLin
         private string PrepareResponseXML(SearchHPIOResponseDetail searchIHIResponseDetail)
         {
             XElement xmlRoot = new XElement("XML");
-            string hiTransactionId = searchIHIResponseDetail.TransactionId == null ? "" : searchIHIResponseDetail.TransactionId.ToString();
+            string hiTransactionId = searchIHIResponseDetail.TransactionId == null ? "" : searchIHIResponseDetail.TransactionId;
             xmlRoot.Add(new XElement("REQUEST_DATETIME", searchIHIResponseDetail.RequestDate.ToString("yyyyMMddHHmmss")),
                         new XElement("HI_TRANSACTION_ID", DataHelper.GetHITransactionID(hiTransactionId)),
                         new XElement("HI_SERVICE_OPERATION", searchIHIResponseDetail.HIServiceOperation),
@@ -462,7 +461,7 @@ namespace PelraLin
                             XmlElement element = messageFault.GetDetail<System.Xml.XmlElement>();
                             PopulateResponseDetail(element, responseDetail);
 
-                            HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIONumber(requestDetail.searchHPIORequest.hpioNumber));
+                            HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIONumber(requestDetail.searchHPIORequest.hpioNumber));
                             throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
                         }
                         // A fault without detail is reported as an unexpected error.
@@ -471,7 +470,7 @@ namespace PelraLin
 
                     if (!string.Equals(responseDetail.HICode, String.Empty))
                     {
-                        HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIONumber(requestDetail.searchHPIORequest.hpioNumber));
+                        HI.AddAuditError(DataHelper.GetHITransactionID(responseDetail.TransactionId), responseDetail.RequestDate, responseDetail.ErrorCode, responseDetail.ErrorMessage, DataHelper.GetHPIONumber(requestDetail.searchHPIORequest.hpioNumber));
                         throw new HIServiceException(responseDetail.HIHighestSeverity, responseDetail.HICode, responseDetail.HISeverity, responseDetail.HIReason);
                     }
                 }
@@ -493,25 +492,24 @@ namespace PelraLin
 
         static void PopulateResponseDetail(XmlElement errorElement, SearchHPIOResponseDetail responseDetail)
         {
-            foreach (var subNode in errorElement.ChildNodes)
+            foreach (XmlElement xmlElement in errorElement.ChildNodes)
             {
-                XmlElement xmlElement = (XmlElement)subNode;
-                if ((xmlElement).Name == "serviceMessageField")
+                if (xmlElement.Name == "serviceMessageField")
                 {
                     XmlNodeList childSubNodes = xmlElement.FirstChild.ChildNodes;
-                    foreach (var childSubNode in childSubNodes)
+                    foreach (XmlElement childSubNode in childSubNodes)
                     {
-                        if (((XmlElement)childSubNode).Name == "codeField")
+                        if (childSubNode.Name == "codeField")
                         {
-                            responseDetail.HICode = ((XmlElement)childSubNode).InnerText;
+                            responseDetail.HICode = childSubNode.InnerText;
                         }
-                        if (((XmlElement)childSubNode).Name == "reasonField")
+                        if (childSubNode.Name == "reasonField")
                         {
-                            responseDetail.HIReason = ((XmlElement)childSubNode).InnerText;
+                            responseDetail.HIReason = childSubNode.InnerText;
                         }
-                        if (((XmlElement)childSubNode).Name == "severityField")
+                        if (childSubNode.Name == "severityField")
                         {
-                            responseDetail.HISeverity = ((XmlElement)childSubNode).InnerText;
+                            responseDetail.HISeverity = childSubNode.InnerText;
                         }
                     }
                 }

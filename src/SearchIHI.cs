@@ -119,7 +119,7 @@ namespace PelraLin
                 if (string.IsNullOrEmpty(ihiNumberResponse) && request != null && !string.IsNullOrEmpty(request.ihiNumber))
                     ihiNumberResponse = DataHelper.GetIHINumber(request.ihiNumber);
 
-                string transId = responseDetail.TransactionId != null ? DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()) : "";
+                string transId = responseDetail.TransactionId != null ? DataHelper.GetHITransactionID(responseDetail.TransactionId) : "";
 
                 int id = HI.AddAuditTrail(responseDetail.RequestDate, transId, ihiNumberResponse, patientID, userId, branchCode, responseDetail.HIServiceOperation, responseDetail.HIServiceVersion);
                 // this is populated with the blank IHI of the original request so needs to be updated with the proper IHI after request.
@@ -319,7 +319,7 @@ namespace PelraLin
         {
             StringBuilder returnXML = new StringBuilder();
 
-            string transId = responseDetail.TransactionId != null ? DataHelper.GetHITransactionID(responseDetail.TransactionId.ToString()) : "";
+            string transId = responseDetail.TransactionId != null ? DataHelper.GetHITransactionID(responseDetail.TransactionId) : "";
 
             returnXML.Append("<XML>");
             returnXML.Append("<HI_TRANSACTION_ID>" + transId + "</HI_TRANSACTION_ID>");
