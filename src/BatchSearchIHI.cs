@@ -288,12 +288,12 @@ namespace PelraLin
             msgProductUserInfo.id = userID;
 
             // get the certificate
-            string name = "";
+            string certificate = "";
             string url = "";
-            Configuration.GetHIServiceDetails(ref name, ref url);
+            Configuration.GetHIServiceDetails(ref certificate, ref url);
 
-            string strTemp;
-            X509Certificate2 cert = X509CertificateUtils.GetCertificateFromLocalStore(StoreName.TrustedPeople, StoreLocation.LocalMachine, name.Trim(), true, out strTemp);    
+            string errorMessage;
+            X509Certificate2 cert = X509CertificateUtils.GetCertificateFromLocalStore(StoreName.TrustedPeople, StoreLocation.LocalMachine, certificate.Trim(), true, out errorMessage);    
             // The same certificate serves as both client and issuer certificate for the client.
             X509Certificate2 issuerCert = cert;
 

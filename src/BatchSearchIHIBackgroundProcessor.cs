@@ -63,8 +63,8 @@ namespace PelraLin
                 if (Configuration.HIEnabled())
                 {
                     // Populate runs before Verify on each database.
-                    BatchPopulateIHI batchSearchIHI = new BatchPopulateIHI();
-                    batchSearchIHI.BatchSearchIHIProcess();
+                    BatchPopulateIHI batchPopulateIHI = new BatchPopulateIHI();
+                    batchPopulateIHI.BatchSearchIHIProcess();
 
                     BatchVerifyIHI batchVerifyIHI = new BatchVerifyIHI();
                     batchVerifyIHI.BatchSearchIHIProcess();

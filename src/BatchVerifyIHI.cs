@@ -32,17 +32,17 @@ namespace PelraLin
             // Re-check interval in days, defaulting to 30 when the frequency is none of the listed
             // units. Months count as 30 days and years as 365, so 2 Months gives 60 and 1 Years
             // gives 365.
-            int del = 30;
+            int days = 30;
 
             switch (batchSetting.TriggerFrequency)
             {
-                case BatchFrequency.Days: del = batchSetting.TriggerNumber; break;
-                case BatchFrequency.Weeks: del = batchSetting.TriggerNumber * 7; break;
-                case BatchFrequency.Months: del = batchSetting.TriggerNumber * 30; break;
-                case BatchFrequency.Years: del = batchSetting.TriggerNumber * 365; break;
+                case BatchFrequency.Days: days = batchSetting.TriggerNumber; break;
+                case BatchFrequency.Weeks: days = batchSetting.TriggerNumber * 7; break;
+                case BatchFrequency.Months: days = batchSetting.TriggerNumber * 30; break;
+                case BatchFrequency.Years: days = batchSetting.TriggerNumber * 365; break;
             }
 
-            return Patient.GetPatientHibyIhiDaysLastSearched(numRecords, del);
+            return Patient.GetPatientHibyIhiDaysLastSearched(numRecords, days);
         }
 
         /// <summary>
@@ -109,21 +109,21 @@ namespace PelraLin
                         if (string.Compare(patientResponse.IhiRecordStatus, "Verified", true) == 0)
                         {
                             //check if we already have this IHI in the database
-                            PatientHILite s = Patient.GetPatientHibyIhiAndNotPatientId(patientResponse.Ihi, patient.PatientID);
-                            // With a null s no other patient holds this IHI. A match on trimmed,
+                            PatientHILite exists = Patient.GetPatientHibyIhiAndNotPatientId(patientResponse.Ihi, patient.PatientID);
+                            // When exists is null no other patient holds this IHI. A match on trimmed,
                             // case-insensitive given name, family name and gender plus an equal
                             // date of birth is treated as the same person. Null names or gender on
                             // either record throw.
-                            if (s == null || (
-                                    string.Compare(patient.GivenName.Trim(), s.GivenName.Trim(), true) == 0 &&
-                                    string.Compare(patient.FamilyName.Trim(), s.FamilyName.Trim(), true) == 0 &&
-                                    string.Compare(patient.Gender.Trim(), s.Gender.Trim(), true) == 0 &&
-                                    patient.DateOfBirth == s.DateOfBirth))
+                            if (exists == null || (
+                                    string.Compare(patient.GivenName.Trim(), exists.GivenName.Trim(), true) == 0 &&
+                                    string.Compare(patient.FamilyName.Trim(), exists.FamilyName.Trim(), true) == 0 &&
+                                    string.Compare(patient.Gender.Trim(), exists.Gender.Trim(), true) == 0 &&
+                                    patient.DateOfBirth == exists.DateOfBirth))
                             {
                                 //We found a new IHI for this patient.  
                                 //We check to make sure that we don't already have the IHI for another patient
                                 //if we dont record the IHI otherwise we log a replica/Possible Duplicate User Exception
-                                if (s != null)
+                                if (exists != null)
                                 {
                                     //Possible Duplicate
                                     patientResponse.ErrorCode = "IHI0025";
@@ -135,7 +135,7 @@ namespace PelraLin
                                 // the old values from patient, which has not been reloaded.
                                 Patient.UpdatePatientIhiLastSearched(true, patient.PatientID, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus));
                                 Renmera.Office.Data.HI.AddAuditBatchUpdateReport((int)HIUpdateBatchType.BatchSearch, transactionID, requestDate, patient, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus), patient.EHealthID, patient.EHealthIDRecordStatus, patient.EHealthIDNumberStatus);
-                                Renmera.Office.Data.HI.AddAuditBatchVerifyReport(requestDate, transactionID, BatchVerifyExceptionReportExceptionType.IhiChange, patient, s, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus), patientResponse.ErrorCode, patientResponse.ErrorMessage);
+                                Renmera.Office.Data.HI.AddAuditBatchVerifyReport(requestDate, transactionID, BatchVerifyExceptionReportExceptionType.IhiChange, patient, exists, patientResponse.Ihi, DataHelper.GetIHIRecordStatus(patientResponse.IhiRecordStatus), DataHelper.GetIHINumberStatus(patientResponse.IhiNumberStatus), patientResponse.ErrorCode, patientResponse.ErrorMessage);
                                 demographicsMatch = false;
                             }
                             else
@@ -146,7 +146,7 @@ namespace PelraLin
                                 // Same IHI but different demographics: the stored IHI is left
                                 // unchanged and only the replica is reported.
                                 patientResponse.ErrorMessage = "This IHI number is already recorded for another patient in the database and is hence a Replica. Please notify the HI Service.";
-                                Renmera.Office.Data.HI.AddAuditBatchVerifyReport(requestDate, transactionID, BatchVerifyExceptionReportExceptionType.IhiChange, patient, s, null, null, null, patientResponse.ErrorCode, patientResponse.ErrorMessage);
+                                Renmera.Office.Data.HI.AddAuditBatchVerifyReport(requestDate, transactionID, BatchVerifyExceptionReportExceptionType.IhiChange, patient, exists, null, null, null, patientResponse.ErrorCode, patientResponse.ErrorMessage);
 
                                 //since we did find an IHI, record the details of this batch update for the optional batchupdate exceptionreport
                                 Renmera.Office.Data.HI.AddAuditBatchUpdateReport((int)HIUpdateBatchType.BatchSearch, transactionID, requestDate, patient, null, null, null, patient.EHealthID, patient.EHealthIDRecordStatus, patient.EHealthIDNumberStatus);

@@ -133,9 +133,7 @@ namespace PelraLin
         }
 
         /// <summary>
-        /// Same as GetIHINumber for the HPII namespace. The prefix is matched against the hpii URI,
-        /// but the cut length comes from the hpio URI. Both URIs have the same length, so the
-        /// identifier is cut correctly.
+        /// Same as GetIHINumber for the HPII namespace.
         /// </summary>
         public static string GetHPIINumber(string HPII)
         {
@@ -147,7 +145,7 @@ namespace PelraLin
                 {
                     if (HPII.StartsWith("http://ns.electronichealth.net.au/id/hi/hpii/1.0/", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        id = HPII.Substring("http://ns.electronichealth.net.au/id/hi/hpio/1.0/".Length);
+                        id = HPII.Substring("http://ns.electronichealth.net.au/id/hi/hpii/1.0/".Length);
                     }
                     else
                     {

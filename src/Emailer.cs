@@ -78,9 +78,9 @@ namespace PelraLin
         {
         }
 
-        public Emailer(string ahost, int aPort, bool aUseSSL, string aSSLUserName, string aSSLPassword)
+        public Emailer(string aHost, int aPort, bool aUseSSL, string aSSLUserName, string aSSLPassword)
         {
-            host = ahost;
+            host = aHost;
             port = aPort;
             UseSsl = aUseSSL;
             SSLUserName = aSSLUserName;
@@ -99,18 +99,18 @@ namespace PelraLin
             if (aAttachment != null)
               msg.Attachments.Add(aAttachment);
 
-            var smtpC = new SmtpClient(host, port);
-            smtpC.Credentials = new NetworkCredential(SSLUserName, SSLPassword);
+            var smtpClient = new SmtpClient(host, port);
+            smtpClient.Credentials = new NetworkCredential(SSLUserName, SSLPassword);
             // Sets a process-wide callback that accepts only certificates with no policy errors.
             // It affects every HTTPS and SSL connection in the service.
             ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
-            smtpC.EnableSsl = UseSsl;        
+            smtpClient.EnableSsl = UseSsl;        
             try
             {
                 // Failures in the settings check and in sending are caught and end up in Msg, not
                 // thrown to the caller.
                 CheckSMTPDetails();
-                smtpC.Send(msg);
+                smtpClient.Send(msg);
                 Msg = "Success";
             }
             catch (Exception ex)
@@ -118,7 +118,7 @@ namespace PelraLin
                 Msg = ex.Message;
             }
             msg.Dispose();
-            smtpC.Dispose();
+            smtpClient.Dispose();
         }
 
         public static bool ValidateServerCertificate(
@@ -142,20 +142,20 @@ namespace PelraLin
 
         private void CheckSMTPDetails()
         {
-            string emsg = "";
+            string errorMessage = "";
 
             // Username and password are only required when SSL is on. The messages are joined with
             // no separator between them.
             if ((host == null) || (String.Compare(host, "") == 0))
-                emsg += "SMTP Host is not set;";
+                errorMessage += "SMTP Host is not set;";
             if (UseSsl)
                 if ((SSLUserName == null) || (String.Compare(SSLUserName, "") == 0))
-                    emsg += "SSL Username is not set";
+                    errorMessage += "SSL Username is not set";
             if (UseSsl)
                 if ((SSLPassword == null) || (String.Compare(SSLPassword, "") == 0))
-                    emsg += "SSL Password is not set";
-            if (String.Compare(emsg, "") != 0)
-                throw new Exception(String.Format("Error Sending email with error message = {0}", emsg)); 
+                    errorMessage += "SSL Password is not set";
+            if (String.Compare(errorMessage, "") != 0)
+                throw new Exception(String.Format("Error Sending email with error message = {0}", errorMessage)); 
         }
 
         private MemoryStream GetStreamFromBase64String(String aBase64Data)

@@ -201,140 +201,140 @@ namespace PelraLin
             HI.AddAuditTrailResponseId(auditId, DataHelper.GetHPIINumber(searchHPIIResponse.searchForProviderIndividualResult.hpiiNumber));
         }
 
-        public static string PrepareResponseXML(SearchHPIIResponseDetail searchIHIResponseDetail)
+        public static string PrepareResponseXML(SearchHPIIResponseDetail responseDetail)
         {
             XElement responseXml = new XElement("XML");
 
             string ResolvedHPII = "";
 
-            if (!string.IsNullOrEmpty(searchIHIResponseDetail.ResolvedHPII))
+            if (!string.IsNullOrEmpty(responseDetail.ResolvedHPII))
             {
                 // Keeps only the text after the last "/", which turns the URI into the bare
                 // number. A value without "/" is kept whole.
-                ResolvedHPII = searchIHIResponseDetail.ResolvedHPII.Substring(searchIHIResponseDetail.ResolvedHPII.LastIndexOf("/") + 1);
+                ResolvedHPII = responseDetail.ResolvedHPII.Substring(responseDetail.ResolvedHPII.LastIndexOf("/") + 1);
             }
 
             // A non-null TransactionId with no GUID in it makes GetHITransactionID throw, and the
             // whole response fails.
-            responseXml.Add(new XElement("REQUEST_DATETIME", searchIHIResponseDetail.RequestDate.ToString("yyyyMMddHHmmss")),
-                            new XElement("HI_TRANSACTION_ID", searchIHIResponseDetail.TransactionId == null? "" : DataHelper.GetHITransactionID(searchIHIResponseDetail.TransactionId)),
-                            new XElement("HI_SERVICE_OPERATION", searchIHIResponseDetail.HIServiceOperation),
-                            new XElement("HI_SERVICE_VERSION", searchIHIResponseDetail.HIServiceVersion),
-                            new XElement("ERROR_CODE", searchIHIResponseDetail.ErrorCode),
-                            new XElement("ERROR_MESSAGE", searchIHIResponseDetail.ErrorMessage),
-                            new XElement("CODE", searchIHIResponseDetail.HICode),
-                            new XElement("HIGHEST_SEVERITY", searchIHIResponseDetail.HIHighestSeverity),
-                            new XElement("REASON", searchIHIResponseDetail.HIReason),
-                            new XElement("SEVERITY", searchIHIResponseDetail.HISeverity),
+            responseXml.Add(new XElement("REQUEST_DATETIME", responseDetail.RequestDate.ToString("yyyyMMddHHmmss")),
+                            new XElement("HI_TRANSACTION_ID", responseDetail.TransactionId == null? "" : DataHelper.GetHITransactionID(responseDetail.TransactionId)),
+                            new XElement("HI_SERVICE_OPERATION", responseDetail.HIServiceOperation),
+                            new XElement("HI_SERVICE_VERSION", responseDetail.HIServiceVersion),
+                            new XElement("ERROR_CODE", responseDetail.ErrorCode),
+                            new XElement("ERROR_MESSAGE", responseDetail.ErrorMessage),
+                            new XElement("CODE", responseDetail.HICode),
+                            new XElement("HIGHEST_SEVERITY", responseDetail.HIHighestSeverity),
+                            new XElement("REASON", responseDetail.HIReason),
+                            new XElement("SEVERITY", responseDetail.HISeverity),
                             new XElement("RESOLVEDHPII", ResolvedHPII),
-                            new XElement("HISTATUS", searchIHIResponseDetail.HIStatus)
+                            new XElement("HISTATUS", responseDetail.HIStatus)
                         );
 
-            XElement x = new XElement("PROVIDER_LIST");
-            responseXml.Add(x);
-            if (searchIHIResponseDetail.IndividualList != null)
+            XElement providerList = new XElement("PROVIDER_LIST");
+            responseXml.Add(providerList);
+            if (responseDetail.IndividualList != null)
             {
-                foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.IndividualProviderDirectoryEntryType IndividualList in searchIHIResponseDetail.IndividualList)
+                foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.IndividualProviderDirectoryEntryType individual in responseDetail.IndividualList)
                 {
                     // individualName is dereferenced without a null check. Only the first given
                     // name and first title are sent.
-                    XElement d = new XElement("PROVIDER",
-                                            new XElement("HPII", DataHelper.GetHPIINumber(IndividualList.hpiiNumber ?? "")),
-                                            new XElement("GENDER", IndividualList.personalDetails != null ? DataHelper.HISexTypeToRenmeraSexType(IndividualList.personalDetails.sex.ToString()) : ""),
-                                            new XElement("GIVEN_NAME", IndividualList.individualName.givenName != null && IndividualList.individualName.givenName.Length > 0 ? IndividualList.individualName.givenName[0] : ""),
-                                            new XElement("FAMILY_NAME", IndividualList.individualName.familyName ?? ""),
-                                            new XElement("TITLE", IndividualList.individualName.nameTitle != null && IndividualList.individualName.nameTitle.Length > 0 ? IndividualList.individualName.nameTitle[0].ToString() : ""),
-                                            new XElement("COMMENTS", IndividualList.additionalComments ?? "")
+                    XElement provider = new XElement("PROVIDER",
+                                            new XElement("HPII", DataHelper.GetHPIINumber(individual.hpiiNumber ?? "")),
+                                            new XElement("GENDER", individual.personalDetails != null ? DataHelper.HISexTypeToRenmeraSexType(individual.personalDetails.sex.ToString()) : ""),
+                                            new XElement("GIVEN_NAME", individual.individualName.givenName != null && individual.individualName.givenName.Length > 0 ? individual.individualName.givenName[0] : ""),
+                                            new XElement("FAMILY_NAME", individual.individualName.familyName ?? ""),
+                                            new XElement("TITLE", individual.individualName.nameTitle != null && individual.individualName.nameTitle.Length > 0 ? individual.individualName.nameTitle[0].ToString() : ""),
+                                            new XElement("COMMENTS", individual.additionalComments ?? "")
                                             );
 
                     // PRIORITY is always written, even if the service did not specify one.
-                    d.Add(new XElement("PRIORITY", IndividualList.priorityNumber.ToString()));
+                    provider.Add(new XElement("PRIORITY", individual.priorityNumber.ToString()));
 
-                    if (IndividualList.address != null &&
-                        IndividualList.address.australianAddress != null)
+                    if (individual.address != null &&
+                        individual.address.australianAddress != null)
                     {
-                        d.Add(new XElement("ADDRESS_LINE_1", GetAddressLine1(IndividualList.address.australianAddress)),
-                                new XElement("SUBURB", IndividualList.address.australianAddress.suburb ?? ""),
-                                new XElement("STATE", IndividualList.address.australianAddress.state.ToString()),
-                                new XElement("POSTCODE", IndividualList.address.australianAddress.postcode ?? "")
+                        provider.Add(new XElement("ADDRESS_LINE_1", GetAddressLine1(individual.address.australianAddress)),
+                                new XElement("SUBURB", individual.address.australianAddress.suburb ?? ""),
+                                new XElement("STATE", individual.address.australianAddress.state.ToString()),
+                                new XElement("POSTCODE", individual.address.australianAddress.postcode ?? "")
                                 );
                     }
 
                     // Provider types
-                    XElement e = new XElement("PROVIDER_TYPE_LIST");
-                    d.Add(e);
-                    if (IndividualList.providerType != null && IndividualList.providerType.Length > 0)
+                    XElement providerTypeList = new XElement("PROVIDER_TYPE_LIST");
+                    provider.Add(providerTypeList);
+                    if (individual.providerType != null && individual.providerType.Length > 0)
                     {
-                        foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.ProviderType providerType in IndividualList.providerType)
+                        foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.ProviderType providerType in individual.providerType)
                         {
-                            XElement f = new XElement("PROVIDER_TYPE");
-                            f.Add(new XElement("PROVIDER_SPECIALISATION", providerType.providerSpecialisation ?? ""),
+                            XElement providerTypeElement = new XElement("PROVIDER_TYPE");
+                            providerTypeElement.Add(new XElement("PROVIDER_SPECIALISATION", providerType.providerSpecialisation ?? ""),
                                     new XElement("PROVIDER_SPECIALITY", providerType.providerSpecialty ?? ""),
                                     new XElement("PROVIDER_TYPE_CODE", providerType.providerTypeCode ?? "")
                                 );
 
-                            e.Add(f);
+                            providerTypeList.Add(providerTypeElement);
                         }
                     }
 
                     // Community elements
-                    if (IndividualList.electronicCommunication != null && IndividualList.electronicCommunication.Length > 0)
+                    if (individual.electronicCommunication != null && individual.electronicCommunication.Length > 0)
                     {
-                        foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.ElectronicCommunication electronicCommunication in IndividualList.electronicCommunication)
+                        foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.ElectronicCommunication electronicCommunication in individual.electronicCommunication)
                         {
                             // Only the five listed media are written, and other media are dropped.
                             // Repeated media give repeated elements.
                             switch (electronicCommunication.medium)
                             {
                                 case nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.MediumType.emailAddress:
-                                    d.Add(new XElement("EMAIL", electronicCommunication.details ?? ""));
+                                    provider.Add(new XElement("EMAIL", electronicCommunication.details ?? ""));
                                     break;
 
                                 case nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.MediumType.fax:
-                                    d.Add(new XElement("FAX", electronicCommunication.details ?? ""));
+                                    provider.Add(new XElement("FAX", electronicCommunication.details ?? ""));
                                     break;
 
                                 case nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.MediumType.phone:
-                                    d.Add(new XElement("PHONE", electronicCommunication.details ?? ""));
+                                    provider.Add(new XElement("PHONE", electronicCommunication.details ?? ""));
                                     break;
 
                                 case nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.MediumType.mobile:
-                                    d.Add(new XElement("MOBILE", electronicCommunication.details ?? ""));
+                                    provider.Add(new XElement("MOBILE", electronicCommunication.details ?? ""));
                                     break;
 
                                 case nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.MediumType.webAddress:
-                                    d.Add(new XElement("URL", electronicCommunication.details ?? ""));
+                                    provider.Add(new XElement("URL", electronicCommunication.details ?? ""));
                                     break;
                             }
                         }
                     }
 
                     // Linked Organisations
-                    XElement g = new XElement("LINKED_ORGANISATION_LIST");
-                    d.Add(g);
-                    if (IndividualList.linkedOrganisations != null && IndividualList.linkedOrganisations.Length > 0)
+                    XElement linkedOrgList = new XElement("LINKED_ORGANISATION_LIST");
+                    provider.Add(linkedOrgList);
+                    if (individual.linkedOrganisations != null && individual.linkedOrganisations.Length > 0)
                     {
-                        foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.LinkedOrganisationType linkedOrg in IndividualList.linkedOrganisations)
+                        foreach (nehta.mcaR32.ProviderSearchHIProviderDirectoryForIndividual.LinkedOrganisationType linkedOrg in individual.linkedOrganisations)
                         {
-                            XElement h = new XElement("ORGANISATION");
+                            XElement org = new XElement("ORGANISATION");
                             // A null hpioNumber gives an empty HPIO rather than an error.
-                            h.Add(new XElement("HPIO", DataHelper.GetHPIONumber(linkedOrg.hpioNumber)),
+                            org.Add(new XElement("HPIO", DataHelper.GetHPIONumber(linkedOrg.hpioNumber)),
                                     new XElement("NAME", linkedOrg.name));
                             if (linkedOrg.address != null &&
                                 linkedOrg.address.australianAddress != null)
                             {
-                                h.Add(new XElement("ADDRESS_LINE_1", GetAddressLine1(linkedOrg.address.australianAddress)),
+                                org.Add(new XElement("ADDRESS_LINE_1", GetAddressLine1(linkedOrg.address.australianAddress)),
                                         new XElement("SUBURB", linkedOrg.address.australianAddress.suburb ?? ""),
                                         new XElement("STATE", linkedOrg.address.australianAddress.state.ToString()),
                                         new XElement("POSTCODE", linkedOrg.address.australianAddress.postcode ?? "")
                                 );
                             }
 
-                            g.Add(h);
+                            linkedOrgList.Add(org);
                         }
                     }
 
-                    x.Add(d);
+                    providerList.Add(provider);
                 }
             }
 

@@ -163,8 +163,8 @@ namespace PelraLin
             try
             {
                 doctorcode = doctorcode.Trim().ToUpper();
-                var response2 = GetTreatingDoctorList(doctorcode, port);
-                if (response2.Result < 0)//doctor code is not found
+                var doctorResponse = GetTreatingDoctorList(doctorcode, port);
+                if (doctorResponse.Result < 0)//doctor code is not found
                 {
                     return ResponseFactory.GetResult<GetSchedules>(RenmeraRestResponseCodes.DoctorNotFound);
                 }
@@ -360,17 +360,17 @@ namespace PelraLin
         public RestResponse<GetAppointmentListDetails> GetAppointmentList(string id, string startdate, string enddate, string patientid, string status, string typeid, string doctorid, 
                                                                           string bulkmode, string port)
         {
-            uint identificator;
-            uint.TryParse(id, out identificator);
+            uint appointmentId;
+            uint.TryParse(id, out appointmentId);
             uint pid;
             uint.TryParse(patientid, out pid);
-            uint statusid;
-            uint.TryParse(typeid, out statusid);
+            uint typeId;
+            uint.TryParse(typeid, out typeId);
             if (!string.IsNullOrEmpty(doctorid))
             {
                 doctorid = doctorid.Trim().ToUpper();
-                var response2 = GetTreatingDoctorList(doctorid, port);
-                if (response2.Result < 0)
+                var doctorResponse = GetTreatingDoctorList(doctorid, port);
+                if (doctorResponse.Result < 0)
                 {
                     return ResponseFactory.GetResult<GetAppointmentListDetails>(RenmeraRestResponseCodes.DoctorNotFound);
                 }
@@ -380,7 +380,7 @@ namespace PelraLin
             RestResponse<GetAppointmentListDetails> response = ResponseFactory.GetResult<GetAppointmentListDetails>(RenmeraRestResponseCodes.Success);
             try
             {
-                int counter = Renmera.Office.Data.Appointment.GetAppointmentCount(identificator, startdate, enddate, pid, status, statusid, doctorid);
+                int counter = Renmera.Office.Data.Appointment.GetAppointmentCount(appointmentId, startdate, enddate, pid, status, typeId, doctorid);
                 if (string.IsNullOrEmpty(bulkmode) || (!string.IsNullOrEmpty(bulkmode) && !bulkmode.Trim().ToUpper().Equals("Y")))
                 {   //if no bulk mode then check
                     if (counter > MAX_APPOINTMENTS_PER_REQUEST)
@@ -392,7 +392,7 @@ namespace PelraLin
                         return ResponseFactory.GetResult<GetAppointmentListDetails>(RenmeraRestResponseCodes.GeneralError);
                     }
                 }
-                response.Details.Appointments = Renmera.Office.Data.Appointment.GetAppointments(identificator, startdate, enddate, pid, status, statusid, doctorid);
+                response.Details.Appointments = Renmera.Office.Data.Appointment.GetAppointments(appointmentId, startdate, enddate, pid, status, typeId, doctorid);
             }
             catch (Exception e)
             {
@@ -512,8 +512,8 @@ namespace PelraLin
 
         public RestResponse<GetPatientListDetails> GetPatientList(string start, string rows, string patientid, string givenname, string familyname, string dob, string port)
         {
-            uint identificator;
-            uint.TryParse(start, out identificator);
+            uint startRow;
+            uint.TryParse(start, out startRow);
             uint rowCount;
             uint.TryParse(rows, out rowCount);
             uint pid;
@@ -521,13 +521,13 @@ namespace PelraLin
 
             try
             {
-                if (identificator < 1 || rowCount < 1 || rowCount > 100)
+                if (startRow < 1 || rowCount < 1 || rowCount > 100)
                 {   //must have at least something
                     return ResponseFactory.GetResult<GetPatientListDetails>(RenmeraRestResponseCodes.MandatoryParameterMissing);
                 }
                 Renmera.Office.Data.OfficeDBConnection.setDefaultConnectionString(port);
                 RestResponse<GetPatientListDetails> response = ResponseFactory.GetResult<GetPatientListDetails>(RenmeraRestResponseCodes.Success);
-                response.Details.Patients = Renmera.Office.Data.Patient.GetPatientList(identificator, rowCount, pid, givenname, familyname, dob);
+                response.Details.Patients = Renmera.Office.Data.Patient.GetPatientList(startRow, rowCount, pid, givenname, familyname, dob);
 
                 return response;
             }

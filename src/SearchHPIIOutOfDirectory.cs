@@ -100,15 +100,15 @@ namespace PelraLin
 
 		
 			// Here you set up the certificate to be used for authentication
-			string sTumbPrint = "";
+			string certThumbprint = "";
 			string uri = "";
-			Configuration.GetHIServiceDetails(ref sTumbPrint, ref uri);
+			Configuration.GetHIServiceDetails(ref certThumbprint, ref uri);
 			string error;
 
 
 			// The thumbprint is trimmed because stray spaces around it would stop it matching a
 			// certificate in the store.
-			X509Certificate2 X509Cert = X509CertificateUtils.GetCertificateFromLocalStore(StoreName.TrustedPeople, StoreLocation.LocalMachine, sTumbPrint.Trim(), true, out error);
+			X509Certificate2 X509Cert = X509CertificateUtils.GetCertificateFromLocalStore(StoreName.TrustedPeople, StoreLocation.LocalMachine, certThumbprint.Trim(), true, out error);
 			// The same certificate signs the request and is used for service addressing.
 			X509Certificate2 usedInServiceAddressing = X509Cert;
             ProviderSearchForProviderIndividualClient client = new ProviderSearchForProviderIndividualClient(new Uri(uri), productType, agentId, null, X509Cert, usedInServiceAddressing);
@@ -142,15 +142,15 @@ namespace PelraLin
             
 						if (messageFault.HasDetail)
 						{
-                            System.Xml.XmlElement elm = messageFault.GetDetail<System.Xml.XmlElement>();
-							var smt = HIUtils.Deserialize<ServiceMessagesType>(elm);
+                            System.Xml.XmlElement faultDetail = messageFault.GetDetail<System.Xml.XmlElement>();
+							var faultDetails = HIUtils.Deserialize<ServiceMessagesType>(faultDetail);
                 			
-							responseDetail.HIHighestSeverity = smt.highestSeverity.ToString();
-							if ( (smt.serviceMessage != null) && (smt.serviceMessage.Length > 0)) 
+							responseDetail.HIHighestSeverity = faultDetails.highestSeverity.ToString();
+							if ( (faultDetails.serviceMessage != null) && (faultDetails.serviceMessage.Length > 0)) 
 							{
-								responseDetail.HISeverity = smt.serviceMessage.Length > 0 ? smt.serviceMessage[0].severity.ToString() : "";
-								responseDetail.HICode = smt.serviceMessage.Length > 0 ? smt.serviceMessage[0].code : "";
-								responseDetail.HIReason = smt.serviceMessage.Length > 0 ? smt.serviceMessage[0].reason : "";
+								responseDetail.HISeverity = faultDetails.serviceMessage.Length > 0 ? faultDetails.serviceMessage[0].severity.ToString() : "";
+								responseDetail.HICode = faultDetails.serviceMessage.Length > 0 ? faultDetails.serviceMessage[0].code : "";
+								responseDetail.HIReason = faultDetails.serviceMessage.Length > 0 ? faultDetails.serviceMessage[0].reason : "";
 							}
 							responseDetail.ErrorCode = responseDetail.HICode;
 							responseDetail.ErrorMessage = responseDetail.HIReason;
@@ -219,13 +219,13 @@ namespace PelraLin
 		            
 					if (messageFault.HasDetail)
 					{
-                        System.Xml.XmlElement elm = messageFault.GetDetail<System.Xml.XmlElement>();
-                        var smt = HIUtils.Deserialize<ServiceMessagesType>(elm);
+                        System.Xml.XmlElement faultDetail = messageFault.GetDetail<System.Xml.XmlElement>();
+                        var faultDetails = HIUtils.Deserialize<ServiceMessagesType>(faultDetail);
                 			
-						responseDetail.HIHighestSeverity = smt.highestSeverity.ToString();
-						responseDetail.HISeverity = smt.serviceMessage.Length > 0 ? smt.serviceMessage[0].severity.ToString() : "";
-						responseDetail.HICode = smt.serviceMessage.Length > 0 ? smt.serviceMessage[0].code : "";
-						responseDetail.HIReason = smt.serviceMessage.Length > 0 ? smt.serviceMessage[0].reason : "";
+						responseDetail.HIHighestSeverity = faultDetails.highestSeverity.ToString();
+						responseDetail.HISeverity = faultDetails.serviceMessage.Length > 0 ? faultDetails.serviceMessage[0].severity.ToString() : "";
+						responseDetail.HICode = faultDetails.serviceMessage.Length > 0 ? faultDetails.serviceMessage[0].code : "";
+						responseDetail.HIReason = faultDetails.serviceMessage.Length > 0 ? faultDetails.serviceMessage[0].reason : "";
 						responseDetail.ErrorCode = responseDetail.HICode;
 						responseDetail.ErrorMessage = responseDetail.HIReason;
 

@@ -195,28 +195,28 @@ namespace PelraLin
             return addressLine1;
         }
 
-        private string PrepareResponseXML(SearchHPIOResponseDetail searchIHIResponseDetail)
+        private string PrepareResponseXML(SearchHPIOResponseDetail responseDetail)
         {
             XElement xmlRoot = new XElement("XML");
-            string hiTransactionId = searchIHIResponseDetail.TransactionId == null ? "" : searchIHIResponseDetail.TransactionId;
-            xmlRoot.Add(new XElement("REQUEST_DATETIME", searchIHIResponseDetail.RequestDate.ToString("yyyyMMddHHmmss")),
+            string hiTransactionId = responseDetail.TransactionId == null ? "" : responseDetail.TransactionId;
+            xmlRoot.Add(new XElement("REQUEST_DATETIME", responseDetail.RequestDate.ToString("yyyyMMddHHmmss")),
                         new XElement("HI_TRANSACTION_ID", DataHelper.GetHITransactionID(hiTransactionId)),
-                        new XElement("HI_SERVICE_OPERATION", searchIHIResponseDetail.HIServiceOperation),
-                        new XElement("HI_SERVICE_VERSION", searchIHIResponseDetail.HIServiceVersion),
-                        new XElement("ERROR_CODE", searchIHIResponseDetail.ErrorCode),
-                        new XElement("ERROR_MESSAGE", searchIHIResponseDetail.ErrorMessage),
-                        new XElement("CODE", searchIHIResponseDetail.HICode),
-                        new XElement("HIGHEST_SEVERITY", searchIHIResponseDetail.HIHighestSeverity),
-                        new XElement("REASON", searchIHIResponseDetail.HIReason),
-                        new XElement("SEVERITY", searchIHIResponseDetail.HISeverity)
+                        new XElement("HI_SERVICE_OPERATION", responseDetail.HIServiceOperation),
+                        new XElement("HI_SERVICE_VERSION", responseDetail.HIServiceVersion),
+                        new XElement("ERROR_CODE", responseDetail.ErrorCode),
+                        new XElement("ERROR_MESSAGE", responseDetail.ErrorMessage),
+                        new XElement("CODE", responseDetail.HICode),
+                        new XElement("HIGHEST_SEVERITY", responseDetail.HIHighestSeverity),
+                        new XElement("REASON", responseDetail.HIReason),
+                        new XElement("SEVERITY", responseDetail.HISeverity)
                         );
 
             XElement organisationList = new XElement("ORGANISATION_LIST");
             xmlRoot.Add(organisationList);
 
-            if (searchIHIResponseDetail.OrganisationList != null)
+            if (responseDetail.OrganisationList != null)
             {
-                foreach (OrganisationProviderDirectoryEntryType organisation in searchIHIResponseDetail.OrganisationList)
+                foreach (OrganisationProviderDirectoryEntryType organisation in responseDetail.OrganisationList)
                 {
                     XElement organisationXML = new XElement("ORGANISATION",
                                         new XElement("HPIO", DataHelper.GetHPIONumber(organisation.hpioNumber ?? "")),
@@ -364,8 +364,8 @@ namespace PelraLin
             requestingUser.id = requestDetail.userId;
 
             string certThumbprint = "";
-            string c2dURL = "";
-            Renmera.Office.Data.Configuration.GetHIServiceDetails(ref certThumbprint, ref c2dURL);
+            string hiServiceURL = "";
+            Renmera.Office.Data.Configuration.GetHIServiceDetails(ref certThumbprint, ref hiServiceURL);
 
             // Load certificate from the Local Machine -> Trusted People Store using Thumbprint
             string errorMessage;
@@ -374,7 +374,7 @@ namespace PelraLin
                                                                         System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, 
                                                                         certThumbprint.Trim(), true, out errorMessage);
             X509Certificate2 certificateToCheckForChainValidation = clientCertificate;
-            using (ProviderSearchHIProviderDirectoryForOrganisationClient client = new ProviderSearchHIProviderDirectoryForOrganisationClient(new Uri(c2dURL), productType, requestingUser, null, clientCertificate, certificateToCheckForChainValidation))
+            using (ProviderSearchHIProviderDirectoryForOrganisationClient client = new ProviderSearchHIProviderDirectoryForOrganisationClient(new Uri(hiServiceURL), productType, requestingUser, null, clientCertificate, certificateToCheckForChainValidation))
             {
                 try
                 {
@@ -538,9 +538,9 @@ namespace PelraLin
 
                     if (entry.linkedProviders != null && entry.linkedProviders.Length > 0)
                     {
-                        foreach (LinkedProviderType org in entry.linkedProviders)
+                        foreach (LinkedProviderType provider in entry.linkedProviders)
                         {
-                            HI.AddAuditTrailResponseId(auditId, DataHelper.GetHPIINumber(org.hpiiNumber));
+                            HI.AddAuditTrailResponseId(auditId, DataHelper.GetHPIINumber(provider.hpiiNumber));
                         }
                     }
 

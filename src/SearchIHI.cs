@@ -151,9 +151,9 @@ namespace PelraLin
             patientID = null;
             database = "";
            
-            XElement params1 = XElement.Parse(xml);
+            XElement root = XElement.Parse(xml);
 
-            database = Utils.GetElementValueOrNull(params1.Element("DATABASE"));
+            database = Utils.GetElementValueOrNull(root.Element("DATABASE"));
             if (database != null)
             {
                 OfficeDBConnection.OfficeDBConnectionString = database;
@@ -163,19 +163,19 @@ namespace PelraLin
                 throw new OfficeHIException("IHI0009", "Error: The Database is required to perform an IHI Search");
             }
 
-            userId = Utils.GetElementValueOrNull(params1.Element("USER_ID"));
+            userId = Utils.GetElementValueOrNull(root.Element("USER_ID"));
             if (userId == null)
             {
                 throw new OfficeHIException("IHI0008", "Error: The UserId is required to perform an IHI Search");
             }
 
-            branchCode = Utils.GetElementValueOrNull(params1.Element("BRANCH"));
+            branchCode = Utils.GetElementValueOrNull(root.Element("BRANCH"));
             if (branchCode == null)
             {
                 throw new OfficeHIException("IHI0013", "Error: The Branch is required to perform an IHI Search");
             }
             
-            string strPatientID = Utils.GetElementValueOrNull(params1.Element("PATIENT_ID"));
+            string strPatientID = Utils.GetElementValueOrNull(root.Element("PATIENT_ID"));
             if (strPatientID == null)
             {
                 throw new OfficeHIException("IHI0014", "Error: The PatientID is required to perform an IHI Search");
@@ -191,24 +191,24 @@ namespace PelraLin
                 throw new OfficeHIException("IHI0015", "Error: The PatientID is invalid");
             }
 
-            searchIHI.givenName = Utils.GetElementValueOrNull(params1.Element("GIVEN_NAME"));
+            searchIHI.givenName = Utils.GetElementValueOrNull(root.Element("GIVEN_NAME"));
             
-            searchIHI.familyName = Utils.GetElementValueOrNull(params1.Element("FAMILY_NAME"));
+            searchIHI.familyName = Utils.GetElementValueOrNull(root.Element("FAMILY_NAME"));
             if (searchIHI.familyName == null)
             {
                 throw new OfficeHIException("IHI0003", "Error: The Family Name is a required to perform an IHI Search");
             }
 
-            searchIHI.sex = (SexType)Enum.Parse(typeof(SexType), DataHelper.RenmeraSexTypeToHISexType(Utils.GetElementValueOrNull(params1.Element("GENDER"))));
+            searchIHI.sex = (SexType)Enum.Parse(typeof(SexType), DataHelper.RenmeraSexTypeToHISexType(Utils.GetElementValueOrNull(root.Element("GENDER"))));
             if (searchIHI.sex == SexType.N)
             {
                 throw new OfficeHIException("IHI0004", "Error: The Gender is a required to perform an IHI Search");
             }
 
-            if ((params1.Element("DATE_OF_BIRTH") != null) && (params1.Element("DATE_OF_BIRTH").Value != string.Empty))
+            if ((root.Element("DATE_OF_BIRTH") != null) && (root.Element("DATE_OF_BIRTH").Value != string.Empty))
             {
                 DateTime dob;
-                if (DateTime.TryParseExact(params1.Element("DATE_OF_BIRTH").Value, "yyyyMMdd", null, DateTimeStyles.AssumeLocal, out dob))
+                if (DateTime.TryParseExact(root.Element("DATE_OF_BIRTH").Value, "yyyyMMdd", null, DateTimeStyles.AssumeLocal, out dob))
                 {
                     searchIHI.dateOfBirth = dob;
                 }
@@ -222,7 +222,7 @@ namespace PelraLin
                 throw new OfficeHIException("IHI0006", "Error: The Date Of Birth is a required to perform an IHI Search");
             }
 
-            searchIHI.ihiNumber = Utils.GetElementValueOrNull(params1.Element("IHI_NUMBER"));
+            searchIHI.ihiNumber = Utils.GetElementValueOrNull(root.Element("IHI_NUMBER"));
             if (searchIHI.ihiNumber != null)
             {
                 if (DataHelper.ValidIHI(searchIHI.ihiNumber))
@@ -240,7 +240,7 @@ namespace PelraLin
             }
             else
             {
-                string medicareNo = Utils.GetElementValueOrNull(params1.Element("MEDICARE_NO"));
+                string medicareNo = Utils.GetElementValueOrNull(root.Element("MEDICARE_NO"));
 
                 // Scenario where Patient Entity Set has no MedicareIRN
                 // Facilitates older Renmera Clients (SearchIHI XPP v1.0) that are not updated until Otava Release 2
@@ -262,7 +262,7 @@ namespace PelraLin
                 {
                     // Scenario where Modified Renmera Client (SearchIHI XPP v2.0) releases with Otava Release 2
                     // The Renmera Client will keep (Medicare No & IRN) separate
-                    searchIHI.medicareCardNumber = Utils.GetElementValueOrNull(params1.Element("MEDICARE_CARD_NUMBER"));
+                    searchIHI.medicareCardNumber = Utils.GetElementValueOrNull(root.Element("MEDICARE_CARD_NUMBER"));
                 }
 
                 if (searchIHI.medicareCardNumber != null)
@@ -284,11 +284,11 @@ namespace PelraLin
                     {
                         // Scenario where Modified Renmera Client (SearchIHI XPP v2.0) releases with Otava Release 2
                         // The Renmera Client will keep (Medicare No & IRN) separate
-                        searchIHI.medicareIRN = Utils.GetElementValueOrNull(params1.Element("MEDICARE_CARD_IRN"));
+                        searchIHI.medicareIRN = Utils.GetElementValueOrNull(root.Element("MEDICARE_CARD_IRN"));
                     }
 
                     if (searchIHI.medicareIRN == null)
-                        searchIHI.medicareIRN = Utils.GetElementValueOrNull(params1.Element("MEDICARE_IRN"));                    
+                        searchIHI.medicareIRN = Utils.GetElementValueOrNull(root.Element("MEDICARE_IRN"));                    
                     
                     // Validate medicare number and irn
                     if (!DataHelper.ValidMedicareNumber(searchIHI.medicareCardNumber))
@@ -299,7 +299,7 @@ namespace PelraLin
                 else
                 {
                     // Check if DVA
-                    searchIHI.dvaFileNumber = Utils.GetElementValueOrNull(params1.Element("DVA_FILE_NUMBER"));
+                    searchIHI.dvaFileNumber = Utils.GetElementValueOrNull(root.Element("DVA_FILE_NUMBER"));
 
                     if (searchIHI.dvaFileNumber != null)
                     {

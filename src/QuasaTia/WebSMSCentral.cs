@@ -39,17 +39,17 @@ namespace QuasaTia
             {
                 System.Xml.XmlDocument xd = new System.Xml.XmlDocument();
                 xd.LoadXml(res);
-                System.Xml.XmlNode node1 = xd.SelectSingleNode("/error/errorcode");
-                System.Xml.XmlNode node2 = xd.SelectSingleNode("/error/errormessage");
+                System.Xml.XmlNode errorCodeNode = xd.SelectSingleNode("/error/errorcode");
+                System.Xml.XmlNode errorMessageNode = xd.SelectSingleNode("/error/errormessage");
                 // A missing errorcode node still yields a non-empty code, 101, so callers never
                 // see an empty code for an XML error.
-                if (node1 != null)
-                    errorCode = node1.InnerText;
+                if (errorCodeNode != null)
+                    errorCode = errorCodeNode.InnerText;
                 else
                     errorCode = "101";
 
-                if (node2 != null)
-                    errorMessage = node2.InnerText;
+                if (errorMessageNode != null)
+                    errorMessage = errorMessageNode.InnerText;
                 else
                     errorMessage = "";
             }
@@ -124,14 +124,14 @@ namespace QuasaTia
                             // Any other reply is split into its first run of digits as the code
                             // and the rest as text, e.g. "2 Invalid number" gives ("2", "Invalid
                             // number"); a reply with no digits gets code 100.
-                            System.Text.RegularExpressions.Match match1 = new System.Text.RegularExpressions.Regex(@"\d+").Match(res);
-                            if (match1.Success)
+                            System.Text.RegularExpressions.Match codeMatch = new System.Text.RegularExpressions.Regex(@"\d+").Match(res);
+                            if (codeMatch.Success)
                             {
                                 // IndexOf finds the first occurrence of the matched digits, which
                                 // is the regex match itself since Match returns the leftmost run.
-                                int start = res.IndexOf(match1.Value) + match1.Value.Length;
+                                int start = res.IndexOf(codeMatch.Value) + codeMatch.Value.Length;
                                 res = res.Substring(start, res.Length - start).Trim();
-                                processResponse(match1.Value, res);
+                                processResponse(codeMatch.Value, res);
                             }
                             else
                             {
@@ -220,12 +220,12 @@ namespace QuasaTia
                     }
                     else 
                     {
-                        System.Text.RegularExpressions.Match match1 = new System.Text.RegularExpressions.Regex(@"\d+").Match(res);
-                        if (match1.Success)
+                        System.Text.RegularExpressions.Match codeMatch = new System.Text.RegularExpressions.Regex(@"\d+").Match(res);
+                        if (codeMatch.Success)
                         {
-                            int start = res.IndexOf(match1.Value) + match1.Value.Length;
+                            int start = res.IndexOf(codeMatch.Value) + codeMatch.Value.Length;
                             res = res.Substring(start, res.Length - start).Trim();
-                            processReplies(match1.Value, res, null);
+                            processReplies(codeMatch.Value, res, null);
                         }
                         else
                         {
@@ -270,11 +270,11 @@ namespace QuasaTia
                         System.Xml.XmlDocument xd = new System.Xml.XmlDocument();
                         xd.LoadXml(res);
 
-                        System.Xml.XmlNode node1 = xd.DocumentElement;
+                        System.Xml.XmlNode balanceNode = xd.DocumentElement;
                         
                         // NumberStyles.Any accepts currency symbols and thousands separators; the
                         // gateway writes the balance with a dot, whatever the host's culture.
-                        balance = double.Parse(node1.InnerText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
+                        balance = double.Parse(balanceNode.InnerText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
                         errorCode = "0";
                         errorMessage = "";
                     }

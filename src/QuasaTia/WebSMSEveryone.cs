@@ -104,12 +104,12 @@ namespace QuasaTia
                         }
                         else
                         {
-                            System.Text.RegularExpressions.Match match1 = new System.Text.RegularExpressions.Regex(@"\d+").Match(res);
-                            if (match1.Success)
+                            System.Text.RegularExpressions.Match codeMatch = new System.Text.RegularExpressions.Regex(@"\d+").Match(res);
+                            if (codeMatch.Success)
                             {
-                                int start = res.IndexOf(match1.Value) + match1.Value.Length;
+                                int start = res.IndexOf(codeMatch.Value) + codeMatch.Value.Length;
                                 res = res.Substring(start, res.Length - start).Trim();
-                                processResponse(match1.Value, res);
+                                processResponse(codeMatch.Value, res);
                             }
                             else
                             {
