@@ -261,13 +261,13 @@ namespace PelraLin
             switch (status)
             {
                 case "VERIFIED":
-                    iRecordStatus = 1;
+                    iRecordStatus = (int)IHIRecordStatus.Verified;
                     break;
                 case "UNVERIFIED":
-                    iRecordStatus = 2;
+                    iRecordStatus = (int)IHIRecordStatus.Unverified;
                     break;
                 case "PROVISIONAL":
-                    iRecordStatus = 3;
+                    iRecordStatus = (int)IHIRecordStatus.Provisional;
                     break;
             }
             return iRecordStatus;
@@ -288,19 +288,19 @@ namespace PelraLin
             switch (status)
             {
                 case "ACTIVE":
-                    iNumberStatus = 1;
+                    iNumberStatus = (int)IHINumberStatus.Active;
                     break;
                 case "DECEASED":
-                    iNumberStatus = 2;
+                    iNumberStatus = (int)IHINumberStatus.Deceased;
                     break;
                 case "RETIRED":
-                    iNumberStatus = 3;
+                    iNumberStatus = (int)IHINumberStatus.Retired;
                     break;
                 case "EXPIRED":
-                    iNumberStatus = 4;
+                    iNumberStatus = (int)IHINumberStatus.Expired;
                     break;
                 case "RESOLVED":
-                    iNumberStatus = 5;
+                    iNumberStatus = (int)IHINumberStatus.Resolved;
                     break;
             }
             return iNumberStatus;
