@@ -47,9 +47,9 @@ namespace PelraLin
 
         public string SearchHPIO(string requestXML)
         {
-            SearchHPIO searchHPII = new SearchHPIO();
+            SearchHPIO searchHPIO = new SearchHPIO();
             // Returns an xml document 
-            return searchHPII.SearchHPIOClientRequest(requestXML);
+            return searchHPIO.SearchHPIOClientRequest(requestXML);
         }
 
         public string UpdateReferenceData(string requestXML)
