@@ -198,7 +198,7 @@ namespace PelraLin
         private string PrepareResponseXML(SearchHPIOResponseDetail responseDetail)
         {
             XElement xmlRoot = new XElement("XML");
-            string hiTransactionId = responseDetail.TransactionId == null ? "" : responseDetail.TransactionId;
+            string hiTransactionId = responseDetail.TransactionId ?? "";
             xmlRoot.Add(new XElement("REQUEST_DATETIME", responseDetail.RequestDate.ToString("yyyyMMddHHmmss")),
                         new XElement("HI_TRANSACTION_ID", DataHelper.GetHITransactionID(hiTransactionId)),
                         new XElement("HI_SERVICE_OPERATION", responseDetail.HIServiceOperation),
